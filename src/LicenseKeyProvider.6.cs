@@ -1,0 +1,817 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Xml;
+namespace Licensing
+{
+	internal partial class LicenseKeyProvider : LicenseProvider
+	{
+		private partial class PeriodicChecker
+		{
+			internal void OnReminderTick(object c)
+			{
+				bool lockTaken = false;
+				object syncRoot = null;
+				try
+				{
+					Monitor.Enter(syncRoot = LicenseKeyProvider.SyncRoot, ref lockTaken);
+					this.State.ElapsedTicks++;
+					Tracking.LicenseHost.GetInstance().SetElapsedTicks(this.State.ElapsedTicks);
+					LicenseKeyProvider.SaveUsageRecord(ref this.State, this.HostType, true, null);
+					if (this.State.ElapsedTicks >= this.Settings.HeartbeatIntervalSeconds)
+					{
+						if (!this.Reported)
+						{
+							this.Counter.Count++;
+							this.Reported = true;
+						}
+						if ((this.Settings.AllowOverride && this.Counter.Limit <= this.Counter.Count) || (!this.Settings.AllowOverride && this.Counter.Count > 0))
+						{
+							if (this.Settings != null && this.Settings.AllowPrint)
+							{
+								Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.ExpiredPrintAllowed);
+							}
+							else
+							{
+								Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.Expired);
+							}
+							if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.HDD)
+							{
+								Tracking.LicenseHost.GetInstance().ReportHddExpiry(Tracking.LicenseHost.GetInstance().GetProductName());
+							}
+							if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.ExternalAssembly)
+							{
+								Tracking.LicenseHost.GetInstance().ReportExternalExpiry(Tracking.LicenseHost.GetInstance().GetProductName());
+							}
+							this.CheckTimer.Dispose();
+							if (this.Settings.AllowCrashReports)
+							{
+								int num = this.Settings.HeartbeatIntervalSeconds - this.State.ElapsedTicks;
+								if (num < 0)
+								{
+									num = 0;
+								}
+								string text = this.Settings.ProxyPassword;
+								text = text.Replace(LicenseConstants.ElapsedToken, this.State.ElapsedTicks.ToString());
+								text = text.Replace(LicenseConstants.TotalToken, this.Settings.HeartbeatIntervalSeconds.ToString());
+								text = text.Replace(LicenseConstants.RemainingToken, num.ToString());
+								if (this.Settings.ShowErrorDialog)
+								{
+									if (LicenseKeyProvider.isEnabled)
+									{
+										LicenseKeyProvider.TimerChecker.RestartTimer = new Timer(new TimerCallback(new LicenseKeyProvider.TimerChecker().OnRestartDue), null, LicenseKeyProvider.activeIndex, 30000);
+									}
+									try
+									{
+										IntPtr mainWindowHandle = Process.GetCurrentProcess().MainWindowHandle;
+										LicenseKeyProvider.EnableWindow(mainWindowHandle, false);
+									}
+									catch
+									{
+									}
+								}
+								LicenseKeyProvider.ShowMessage(text);
+							}
+							Tracking.LicenseHost.OnEvaluationExpired();
+							if (this.Settings.ShowErrorDialog)
+							{
+								try
+								{
+									IntPtr handle = LicenseKeyProvider.GetCurrentProcess();
+									LicenseKeyProvider.TerminateProcess(handle, 1);
+								}
+								catch
+								{
+								}
+							}
+						}
+					}
+				}
+				finally
+				{
+					if (lockTaken)
+					{
+						Monitor.Exit(syncRoot);
+					}
+				}
+			}
+
+			static PeriodicChecker()
+			{
+				Internal.Monitor2.Initialize();
+			}
+		}
+
+		[LicenseProvider(typeof(LicenseKeyProvider))]
+		private class LicenseValidator
+		{
+			private void ValidateLicense()
+			{
+				LicenseManager.Validate(Type.GetTypeFromHandle(Resources.ResourceTokens.ResolveTypeHandle(33554599)));
+			}
+
+			public LicenseValidator()
+			{
+				Internal.Monitor2.Initialize();
+			}
+		}
+
+		internal class LicenseInstance : License
+		{
+			public LicenseInstance(object c, string e)
+			{
+				Internal.Monitor2.Initialize();
+				this.licensedObject = c;
+				this.licenseKeyValue = e;
+			}
+
+			public override string LicenseKey
+			{
+				get
+				{
+					return this.licenseKeyValue;
+				}
+			}
+
+			public override void Dispose()
+			{
+			}
+
+			private object licensedObject;
+
+			private string licenseKeyValue;
+
+			internal object Tag;
+		}
+
+		internal class RsaVerifier : RSA
+		{
+			public RsaVerifier()
+			{
+				Internal.Monitor2.Initialize();
+				this.KeySizeBytes = 256;
+			}
+
+			public RsaVerifier(int c)
+			{
+				Internal.Monitor2.Initialize();
+				this.KeySizeBytes = c / 8;
+			}
+
+			public override void FromXmlString(string c)
+			{
+				StringReader input = new StringReader(c);
+				XmlTextReader reader = new XmlTextReader(input);
+				reader.XmlResolver = null;
+				this.Modulus = (this.Exponent = (this.P = (this.Q = (this.DP = (this.DQ = (this.InverseQ = (this.D = null)))))));
+				for (;;)
+				{
+					XmlNodeType nodeType = reader.MoveToContent();
+					if (nodeType == XmlNodeType.None)
+					{
+						return;
+					}
+					if (nodeType != XmlNodeType.Element)
+					{
+						if (nodeType != XmlNodeType.EndElement)
+						{
+							throw new ArgumentException();
+						}
+						reader.ReadEndElement();
+					}
+					else
+					{
+						string name = reader.Name;
+						if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9088), ref this.Modulus))
+						{
+							if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9106), ref this.Exponent))
+							{
+								if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9126), ref this.P))
+								{
+									if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9132), ref this.Q))
+									{
+										if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9138), ref this.DP))
+										{
+											if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9146), ref this.DQ))
+											{
+												if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9154), ref this.InverseQ))
+												{
+													if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(3992), ref this.D))
+													{
+														reader.ReadString();
+													}
+												}
+											}
+										}
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+
+			public override void ImportParameters(RSAParameters c)
+			{
+				this.Modulus = new LicenseKeyProvider.BigNumber(c.Modulus);
+				this.Exponent = new LicenseKeyProvider.BigNumber(c.Exponent);
+				this.P = ((!object.ReferenceEquals(c.P, null)) ? new LicenseKeyProvider.BigNumber(c.P) : null);
+				this.Q = ((!object.ReferenceEquals(c.Q, null)) ? new LicenseKeyProvider.BigNumber(c.Q) : null);
+				this.DP = ((!object.ReferenceEquals(c.DP, null)) ? new LicenseKeyProvider.BigNumber(c.DP) : null);
+				this.DQ = ((!object.ReferenceEquals(c.DQ, null)) ? new LicenseKeyProvider.BigNumber(c.DQ) : null);
+				this.InverseQ = ((!object.ReferenceEquals(c.InverseQ, null)) ? new LicenseKeyProvider.BigNumber(c.InverseQ) : null);
+				this.D = ((!object.ReferenceEquals(c.D, null)) ? new LicenseKeyProvider.BigNumber(c.D) : null);
+			}
+
+			public override RSAParameters ExportParameters(bool c)
+			{
+				RSAParameters result = default(RSAParameters);
+				result.Modulus = this.Modulus.ToByteArray();
+				result.Exponent = this.Exponent.ToByteArray();
+				if (c)
+				{
+					result.P = this.P.ToByteArray();
+					result.Q = this.Q.ToByteArray();
+					result.DP = this.DP.ToByteArray();
+					result.DQ = this.DQ.ToByteArray();
+					result.InverseQ = this.InverseQ.ToByteArray();
+					result.D = this.D.ToByteArray();
+				}
+				return result;
+			}
+
+			public byte[] RawPublicEncrypt(byte[] c)
+			{
+				if (c.Length != this.KeySizeBytes)
+				{
+					throw new ArgumentException(Utilities.StringTable.ard(9174));
+				}
+				if (object.ReferenceEquals(this.Modulus, null))
+				{
+					throw new ArgumentException(Utilities.StringTable.ard(9246));
+				}
+				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(c);
+				if (value >= this.Modulus)
+				{
+					throw new ArgumentException(Utilities.StringTable.ard(9272));
+				}
+				value = value.ModPow(this.Exponent, this.Modulus);
+				return this.PadToLength(value.ToByteArray(), this.KeySizeBytes);
+			}
+
+			public byte[] RawPrivateDecrypt(byte[] c)
+			{
+				if (c.Length != this.KeySizeBytes)
+				{
+					throw new ArgumentException(Utilities.StringTable.ard(9174));
+				}
+				if (object.ReferenceEquals(this.D, null))
+				{
+					throw new ArgumentException(Utilities.StringTable.ard(9318));
+				}
+				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(c);
+				if (value >= this.Modulus)
+				{
+					throw new ArgumentException(Utilities.StringTable.ard(9272));
+				}
+				value = value.ModPow(this.D, this.Modulus);
+				return this.PadToLength(value.ToByteArray(), this.KeySizeBytes);
+			}
+
+			public bool VerifySignatureBlock(byte[] c, byte[] e)
+			{
+				int num = e.Length;
+				if (num != this.KeySizeBytes)
+				{
+					return false;
+				}
+				byte[] array = this.RawPublicEncrypt(e);
+				if (array[0] != 0 || array[1] != 1)
+				{
+					return false;
+				}
+				int num2 = array.Length;
+				for (int i = 2; i < num2 - 1; i++)
+				{
+					byte b = array[i];
+					if (b != 0)
+					{
+						if (b != 255)
+						{
+							break;
+						}
+					}
+					else
+					{
+						i++;
+						int num3 = num2 - i;
+						if (num3 != 34)
+						{
+							return false;
+						}
+						if (array[i + 13] != 5)
+						{
+							return false;
+						}
+						array[i + 13] = 0;
+						return this.MatchesAt(array, i, LicenseKeyProvider.RsaVerifier.Md5DigestInfo, 0, 18) && this.MatchesAt(array, i + 18, c, 0, 16);
+					}
+				}
+				return false;
+			}
+
+			public bool VerifyData(byte[] c, byte[] e)
+			{
+				byte[] c2 = Utilities.StringTable.arb(c);
+				return this.VerifySignatureBlock(c2, e);
+			}
+
+			public override byte[] EncryptValue(byte[] c)
+			{
+				return this.RawPublicEncrypt(c);
+			}
+
+			public override byte[] DecryptValue(byte[] c)
+			{
+				return this.RawPrivateDecrypt(c);
+			}
+
+			public override string KeyExchangeAlgorithm
+			{
+				get
+				{
+					return Utilities.StringTable.ard(9360);
+				}
+			}
+
+			public override string SignatureAlgorithm
+			{
+				get
+				{
+					return Utilities.StringTable.ard(9394);
+				}
+			}
+
+			public override int KeySize
+			{
+				get
+				{
+					return this.KeySizeBytes * 8;
+				}
+				set
+				{
+					throw new ArgumentException();
+				}
+			}
+
+			protected override void Dispose(bool c)
+			{
+				this.Modulus = (this.Exponent = (this.P = (this.Q = (this.DP = (this.DQ = (this.InverseQ = (this.D = null)))))));
+			}
+
+			private bool MatchesAt(byte[] c, int e, byte[] f, int l, int o)
+			{
+				for (int i = 0; i < o; i++)
+				{
+					if (c[i + e] != f[i + l])
+					{
+						return false;
+					}
+				}
+				return true;
+			}
+
+			internal byte[] PadToLength(byte[] c, int e)
+			{
+				int num = c.Length;
+				if (num >= e)
+				{
+					return c;
+				}
+				byte[] array = new byte[e];
+				int num2 = e - num;
+				for (int i = 0; i < num2; i++)
+				{
+					array[i] = 0;
+				}
+				Array.Copy(c, 0, array, num2, num);
+				return array;
+			}
+
+			private bool ReadBigNumberElement(XmlReader c, string e, string f, ref LicenseKeyProvider.BigNumber l)
+			{
+				if (string.Compare(e, f, true) != 0)
+				{
+					return false;
+				}
+				string s = c.ReadString();
+				byte[] rgb = Convert.FromBase64String(s);
+				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(rgb);
+				l = value;
+				return true;
+			}
+
+			static RsaVerifier()
+			{
+				Internal.Monitor2.Initialize();
+				Md5DigestInfo = new byte[] { 48, 32, 48, 12, 6, 8, 42, 134, 72, 134, 247, 13, 2, 0, 5, 0, 4, 16 };
+			}
+
+			private const int BlockTypePublic = 1;
+
+			private const int BlockTypePrivate = 2;
+
+			internal static byte[] Md5DigestInfo;
+
+			internal int KeySizeBytes;
+
+			internal LicenseKeyProvider.BigNumber Modulus;
+
+			internal LicenseKeyProvider.BigNumber Exponent;
+
+			internal LicenseKeyProvider.BigNumber P;
+
+			internal LicenseKeyProvider.BigNumber Q;
+
+			internal LicenseKeyProvider.BigNumber DP;
+
+			internal LicenseKeyProvider.BigNumber DQ;
+
+			internal LicenseKeyProvider.BigNumber InverseQ;
+
+			internal LicenseKeyProvider.BigNumber D;
+		}
+
+		internal partial class BigNumber
+		{
+			public BigNumber(LicenseKeyProvider.BigNumber.CompareResult c, uint e)
+			{
+				Internal.Monitor2.Initialize();
+				this.wordCount = 1u;
+				this.words = new uint[e];
+				this.wordCount = e;
+			}
+
+			public BigNumber(LicenseKeyProvider.BigNumber c)
+			{
+				Internal.Monitor2.Initialize();
+				this.wordCount = 1u;
+				this.words = (uint[])c.words.Clone();
+				this.wordCount = c.wordCount;
+			}
+
+			public BigNumber(LicenseKeyProvider.BigNumber c, uint e)
+			{
+				Internal.Monitor2.Initialize();
+				this.wordCount = 1u;
+				this.words = new uint[e];
+				for (uint num = 0u; num < c.wordCount; num += 1u)
+				{
+					this.words[num] = c.words[num];
+				}
+				this.wordCount = c.wordCount;
+			}
+
+			public BigNumber(byte[] c)
+			{
+				Internal.Monitor2.Initialize();
+				this.wordCount = 1u;
+				this.wordCount = (uint)(c.Length >> 2);
+				int num = c.Length & 3;
+				if (num != 0)
+				{
+					this.wordCount += 1u;
+				}
+				this.words = new uint[this.wordCount];
+				int num2 = c.Length - 1;
+				int num3 = 0;
+				while (num2 >= 3)
+				{
+					this.words[num3] = ((uint)c[num2 - 3] << 24 | (uint)c[num2 - 2] << 16 | (uint)c[num2 - 1] << 8 | (uint)c[num2]);
+					num2 -= 4;
+					num3++;
+				}
+				switch (num)
+				{
+				case 1:
+					this.words[this.wordCount - 1u] = (uint)c[0];
+					break;
+				case 2:
+					this.words[this.wordCount - 1u] = ((uint)c[0] << 8 | (uint)c[1]);
+					break;
+				case 3:
+					this.words[this.wordCount - 1u] = ((uint)c[0] << 16 | (uint)c[1] << 8 | (uint)c[2]);
+					break;
+				}
+				this.Normalize();
+			}
+
+			public BigNumber(uint c)
+			{
+				Internal.Monitor2.Initialize();
+				this.wordCount = 1u;
+				uint[] array = new uint[1];
+				array[0] = c;
+				this.words = array;
+			}
+
+			public BigNumber(ulong c)
+			{
+				Internal.Monitor2.Initialize();
+				this.wordCount = 1u;
+				uint[] array = new uint[2];
+				array[0] = (uint)c;
+				array[1] = (uint)(c >> 32);
+				this.words = array;
+				this.wordCount = 2u;
+				this.Normalize();
+			}
+
+			public static implicit operator LicenseKeyProvider.BigNumber(uint c)
+			{
+				return new LicenseKeyProvider.BigNumber(c);
+			}
+
+			public static implicit operator LicenseKeyProvider.BigNumber(int c)
+			{
+				if (c < 0)
+				{
+					throw new ArgumentOutOfRangeException(Utilities.StringTable.ard(9482));
+				}
+				return new LicenseKeyProvider.BigNumber((uint)c);
+			}
+
+			public static implicit operator LicenseKeyProvider.BigNumber(ulong c)
+			{
+				return new LicenseKeyProvider.BigNumber(c);
+			}
+
+			public static LicenseKeyProvider.BigNumber operator +(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				if (c == 0u)
+				{
+					return new LicenseKeyProvider.BigNumber(e);
+				}
+				if (e == 0u)
+				{
+					return new LicenseKeyProvider.BigNumber(c);
+				}
+				return LicenseKeyProvider.BigNumber.BigNumberMath.Add(c, e);
+			}
+
+			public static LicenseKeyProvider.BigNumber operator -(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				if (e == 0u)
+				{
+					return new LicenseKeyProvider.BigNumber(c);
+				}
+				if (c == 0u)
+				{
+					throw new ArithmeticException();
+				}
+				switch (LicenseKeyProvider.BigNumber.BigNumberMath.Compare(c, e))
+				{
+				case LicenseKeyProvider.BigNumber.CompareResult.Equal:
+					return 0;
+				case LicenseKeyProvider.BigNumber.CompareResult.Greater:
+					return LicenseKeyProvider.BigNumber.BigNumberMath.Subtract(c, e);
+				case LicenseKeyProvider.BigNumber.CompareResult.Less:
+					throw new ArithmeticException();
+				default:
+					throw new Exception();
+				}
+			}
+
+			public static int operator %(LicenseKeyProvider.BigNumber c, int e)
+			{
+				if (e > 0)
+				{
+					return (int)LicenseKeyProvider.BigNumber.BigNumberMath.Remainder(c, (uint)e);
+				}
+				return -(int)LicenseKeyProvider.BigNumber.BigNumberMath.Remainder(c, (uint)(-e));
+			}
+
+			public static uint operator %(LicenseKeyProvider.BigNumber c, uint e)
+			{
+				return LicenseKeyProvider.BigNumber.BigNumberMath.Remainder(c, e);
+			}
+
+			public static LicenseKeyProvider.BigNumber operator %(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				return LicenseKeyProvider.BigNumber.BigNumberMath.DivideWithRemainder(c, e)[1];
+			}
+
+			public static LicenseKeyProvider.BigNumber operator /(LicenseKeyProvider.BigNumber c, int e)
+			{
+				if (e > 0)
+				{
+					return LicenseKeyProvider.BigNumber.BigNumberMath.Divide(c, (uint)e);
+				}
+				throw new ArithmeticException();
+			}
+
+			public static LicenseKeyProvider.BigNumber operator /(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				return LicenseKeyProvider.BigNumber.BigNumberMath.DivideWithRemainder(c, e)[0];
+			}
+
+			public static LicenseKeyProvider.BigNumber operator *(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				if (c == 0u || e == 0u)
+				{
+					return 0;
+				}
+				if (c.words.Length < c.wordCount)
+				{
+					throw new IndexOutOfRangeException(Utilities.StringTable.ard(9496));
+				}
+				if (e.words.Length < e.wordCount)
+				{
+					throw new IndexOutOfRangeException(Utilities.StringTable.ard(9532));
+				}
+				LicenseKeyProvider.BigNumber product = new LicenseKeyProvider.BigNumber(LicenseKeyProvider.BigNumber.CompareResult.Greater, c.wordCount + e.wordCount);
+				LicenseKeyProvider.BigNumber.BigNumberMath.MultiplyWords(c.words, 0u, c.wordCount, e.words, 0u, e.wordCount, product.words, 0u);
+				product.Normalize();
+				return product;
+			}
+
+			public static LicenseKeyProvider.BigNumber operator *(LicenseKeyProvider.BigNumber c, int e)
+			{
+				if (e < 0)
+				{
+					throw new ArithmeticException();
+				}
+				if (e == 0)
+				{
+					return 0;
+				}
+				if (e == 1)
+				{
+					return new LicenseKeyProvider.BigNumber(c);
+				}
+				return LicenseKeyProvider.BigNumber.BigNumberMath.MultiplyByUInt(c, (uint)e);
+			}
+
+			public static LicenseKeyProvider.BigNumber operator <<(LicenseKeyProvider.BigNumber c, int e)
+			{
+				return LicenseKeyProvider.BigNumber.BigNumberMath.ShiftLeft(c, e);
+			}
+
+			public static LicenseKeyProvider.BigNumber operator >>(LicenseKeyProvider.BigNumber c, int e)
+			{
+				return LicenseKeyProvider.BigNumber.BigNumberMath.ShiftRight(c, e);
+			}
+
+			public int BitLength()
+			{
+				this.Normalize();
+				uint num = this.words[this.wordCount - 1u];
+				uint num2 = 2147483648u;
+				uint num3 = 32u;
+				while (num3 > 0u && (num & num2) == 0u)
+				{
+					num3 -= 1u;
+					num2 >>= 1;
+				}
+				num3 += (this.wordCount - 1u) << 5;
+				return (int)num3;
+			}
+
+			public bool TestBit(int c)
+			{
+				if (c < 0)
+				{
+					throw new IndexOutOfRangeException(Utilities.StringTable.ard(9568));
+				}
+				uint num = (uint)(c >> 5);
+				byte b = (byte)(c & 31);
+				uint num2 = 1u << (int)b;
+				return (this.words[num] | num2) == this.words[num];
+			}
+
+			public byte[] ToByteArray()
+			{
+				return this.ToBigEndianBytes();
+			}
+
+			public byte[] ToBigEndianBytes()
+			{
+				if (this == 0u)
+				{
+					return new byte[1];
+				}
+				int num = this.BitLength();
+				int num2 = num >> 3;
+				if ((num & 7) != 0)
+				{
+					num2++;
+				}
+				byte[] array = new byte[num2];
+				int num3 = num2 & 3;
+				if (num3 == 0)
+				{
+					num3 = 4;
+				}
+				int num4 = 0;
+				int num5 = (int)this.wordCount - 1;
+				while (num5 >= 0)
+				{
+					uint num6 = this.words[num5];
+					for (int i = num3 - 1; i >= 0; i--)
+					{
+						array[num4 + i] = (byte)(num6 & 255u);
+						num6 >>= 8;
+					}
+					num4 += num3;
+					num3 = 4;
+					num5--;
+				}
+				return array;
+			}
+
+			public static bool operator ==(LicenseKeyProvider.BigNumber c, uint e)
+			{
+				if (c.wordCount != 1u)
+				{
+					c.Normalize();
+				}
+				return c.wordCount == 1u && c.words[0] == e;
+			}
+
+			public static bool operator !=(LicenseKeyProvider.BigNumber c, uint e)
+			{
+				if (c.wordCount != 1u)
+				{
+					c.Normalize();
+				}
+				return c.wordCount != 1u || c.words[0] != e;
+			}
+
+			public static bool operator ==(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				return object.ReferenceEquals(c, e) || (null != c && null != e && LicenseKeyProvider.BigNumber.BigNumberMath.Compare(c, e) == LicenseKeyProvider.BigNumber.CompareResult.Equal);
+			}
+
+			public static bool operator !=(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				return !object.ReferenceEquals(c, e) && (null == c || null == e || LicenseKeyProvider.BigNumber.BigNumberMath.Compare(c, e) != LicenseKeyProvider.BigNumber.CompareResult.Equal);
+			}
+
+			public static bool operator >(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				return (int)LicenseKeyProvider.BigNumber.BigNumberMath.Compare(c, e) > 0;
+			}
+
+			public static bool operator <(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				return (int)LicenseKeyProvider.BigNumber.BigNumberMath.Compare(c, e) < 0;
+			}
+
+			public static bool operator >=(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				return (int)LicenseKeyProvider.BigNumber.BigNumberMath.Compare(c, e) >= 0;
+			}
+
+			public static bool operator <=(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
+			{
+				return (int)LicenseKeyProvider.BigNumber.BigNumberMath.Compare(c, e) <= 0;
+			}
+
+			public LicenseKeyProvider.BigNumber.CompareResult CompareTo(LicenseKeyProvider.BigNumber c)
+			{
+				return LicenseKeyProvider.BigNumber.BigNumberMath.Compare(this, c);
+			}
+
+			private void Normalize()
+			{
+				while (this.wordCount > 0u && this.words[this.wordCount - 1u] == 0u)
+				{
+					this.wordCount -= 1u;
+				}
+				if (this.wordCount == 0u)
+				{
+					this.wordCount += 1u;
+				}
+			}
+
+			public override int GetHashCode()
+			{
+				uint num = 0u;
+				for (uint num2 = 0u; num2 < this.wordCount; num2 += 1u)
+				{
+					num ^= this.words[num2];
+				}
+				return (int)num;
+			}
+
+			private uint wordCount;
+
+			private uint[] words;
+		}
+	}
+}
