@@ -179,7 +179,7 @@ namespace Licensing
                 byte[] hostCode = Encoding.Unicode.GetBytes(GetMACAddress(true, true, true, true, true, true, true));
                 string serN = GetSerialNumber();
 
-                if (serN != null && serN.Length > 0 && serN != Strings.StringTable.GetString(230))
+                if (serN != null && serN.Length > 0 && serN != Utilities.StringTable.GetString(230))
                     hostCode = Encoding.Unicode.GetBytes(serN);
                 // Despite its name, this holds the serial key length, which goes into bytes
                 // 10..13.
@@ -254,7 +254,7 @@ namespace Licensing
                 }
 
                 byte[] response_data = new byte[0];
-                SymmetricAlgorithm rdm = Strings.StringTable.CreateSymmetricAlgorithm();
+                SymmetricAlgorithm rdm = Utilities.StringTable.CreateSymmetricAlgorithm();
                 rdm.Mode = CipherMode.CBC;
                 // Decrypts the whole reply in CBC mode, with userRSAKeyPrivate as the key and
                 // password as the IV. Bad padding throws in FlushFinalBlock and ends up as a
@@ -312,7 +312,7 @@ namespace Licensing
                             addr, renewInterval, silentLicVerifyData);
                         // The server gives the renewal interval in seconds. For example, 300 gives
                         // a first tick after 300000 ms and the same period after that.
-                        HeartbeatChecker2.current.timer = new Timer(new TimerCallback(HeartbeatChecker2.current.MyTimerCallback), null, renewInterval * 1000, renewInterval * 1000);
+                        HeartbeatChecker2.current.timer = new Timer(new TimerCallback(HeartbeatChecker2.current.CheckHeartbeat), null, renewInterval * 1000, renewInterval * 1000);
                         return true;
                     }
                     else
@@ -371,7 +371,7 @@ namespace Licensing
                 byte[] hostCode = Encoding.Unicode.GetBytes(GetMACAddress(true, true, true, true, true, true, true));
                 string serN = GetSerialNumber();
 
-                if (serN != null && serN.Length > 0 && serN != Strings.StringTable.GetString(230))
+                if (serN != null && serN.Length > 0 && serN != Utilities.StringTable.GetString(230))
                     hostCode = Encoding.Unicode.GetBytes(serN);
                 byte[] hostName = Encoding.Unicode.GetBytes(Environment.MachineName);
                 // Request layout: [0] = 0, [1..8] client code, [9] host code length, then the host
@@ -514,7 +514,7 @@ namespace Licensing
                     // its timestamp is strictly newer, so the newest record wins and ties keep the
                     // earlier source.
                     ReadLicenseFromRegistry(ref record, null, licenseCode);
-                    ReadLicenseFromFiles(ref record, Type.GetTypeFromHandle(Resolution.TypeResolver.GetTypeHandle(33554599)), licenseCode);
+                    ReadLicenseFromFiles(ref record, Type.GetTypeFromHandle(Resources.ResourceTokens.ResolveTypeHandle(33554599)), licenseCode);
                     ReadLicenseFile2(ref record, null, licenseCode);
 
                     // Cached values are taken from storage only on a normal load. A forced reload
@@ -553,9 +553,9 @@ namespace Licensing
                         cachedOwner = cachedDiskSerial;
                     if (record == null)
                         record = new UsageRecord();
-                    record.IdAndHashStr = cachedPath + Strings.StringTable.GetString(290) + cachedName + Strings.StringTable.GetString(290) + cachedTag;
+                    record.IdAndHashStr = cachedPath + Utilities.StringTable.GetString(290) + cachedName + Utilities.StringTable.GetString(290) + cachedTag;
                     record.SerialKey = Convert.ToBase64String(Encoding.Unicode.GetBytes(cachedOwner));
-                    SaveUsageRecord(ref record, Type.GetTypeFromHandle(Resolution.TypeResolver.GetTypeHandle(33554599)), false, licenseCode);
+                    SaveUsageRecord(ref record, Type.GetTypeFromHandle(Resources.ResourceTokens.ResolveTypeHandle(33554599)), false, licenseCode);
                 }
                 bool lockTaken = false;
 
@@ -710,7 +710,7 @@ namespace Licensing
                             // Last resort: an exact serial number match clears all mismatches,
                             // unless the serial number equals the table string 230.
                             ContextValue = GetSerialNumber();
-                            if ((LicVerifyDataValue.CustomerName == ContextValue) && (ContextValue != Strings.StringTable.GetString(230)))
+                            if ((LicVerifyDataValue.CustomerName == ContextValue) && (ContextValue != Utilities.StringTable.GetString(230)))
                             {
                                 mismatchCount = 0;
                             }
@@ -750,7 +750,7 @@ namespace Licensing
                 {
                     string location_subpath1 = LicenseConstants.RegistryPath;
                     string location_subpath2 = LicenseConstants.RegistryAltPath;
-                    string path = keyName + Strings.StringTable.GetString(290);
+                    string path = keyName + Utilities.StringTable.GetString(290);
 
                     Microsoft.Win32.RegistryKey hive = null;
                     switch (i)
@@ -789,7 +789,7 @@ namespace Licensing
                     if (key != null)
                     {
                         UsageRecord loaded = new UsageRecord();
-                        loaded.FromBase64String((string)key.GetValue(Strings.StringTable.GetString(296)), KeyTableA, KeyBuffer);
+                        loaded.FromBase64String((string)key.GetValue(Utilities.StringTable.GetString(296)), KeyTableA, KeyBuffer);
                         if (record == null)
                             record = loaded;
 
@@ -812,10 +812,10 @@ namespace Licensing
 
             try
             {
-                if (Strings.StringTable.GetLocation(type.Assembly).ToString().Length > 0 && File.Exists(Strings.StringTable.GetLocation(type.Assembly).ToString()))
+                if (Utilities.StringTable.GetLocation(type.Assembly).ToString().Length > 0 && File.Exists(Utilities.StringTable.GetLocation(type.Assembly).ToString()))
                 {
                     UsageRecord loaded = new UsageRecord();
-                    string value = SafeReadFile(Path.GetDirectoryName(Strings.StringTable.GetLocation(type.Assembly).ToString()), licenseName);
+                    string value = SafeReadFile(Path.GetDirectoryName(Utilities.StringTable.GetLocation(type.Assembly).ToString()), licenseName);
                     if (value != null && value.Length > 0)
                     {
                         loaded.FromBase64String(value, KeyTableA, KeyBuffer);
@@ -894,7 +894,7 @@ namespace Licensing
         {
             DriveInfo drvInf = (DriveInfo)parameters;
             // The drive type name is upper-cased before it is compared with the table string.
-            if (drvInf.IsReady && drvInf.DriveFormat == Strings.StringTable.GetString(302) && drvInf.DriveType.ToString().ToUpper() == (Strings.StringTable.GetString(314)))
+            if (drvInf.IsReady && drvInf.DriveFormat == Utilities.StringTable.GetString(302) && drvInf.DriveType.ToString().ToUpper() == (Utilities.StringTable.GetString(314)))
             {
                 return true;
             }
@@ -926,7 +926,7 @@ namespace Licensing
                         driveLetterCodeCounter = 65;
                     }
 
-                    string[] potentialFolders = Directory.GetDirectories(path, Encoding.ASCII.GetString(new byte[] { driveLetterCodeCounter }) + Strings.StringTable.GetString(328));
+                    string[] potentialFolders = Directory.GetDirectories(path, Encoding.ASCII.GetString(new byte[] { driveLetterCodeCounter }) + Utilities.StringTable.GetString(328));
                     if (potentialFolders != null && potentialFolders.Length > 0)
                     {
                         try

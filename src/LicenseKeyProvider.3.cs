@@ -19,7 +19,7 @@ namespace Licensing
 		{
 			byte[] key = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_KEY_PLACEHOLDER_");
 			byte[] iv = Encoding.ASCII.GetBytes("IV_PLACEHOLDER__");
-			SymmetricAlgorithm symmetricAlgorithm = StringTable.ara();
+			SymmetricAlgorithm symmetricAlgorithm = StringTable.CreateSymmetricAlgorithm();
 			symmetricAlgorithm.Mode = CipherMode.CBC;
 			ICryptoTransform encryptor = symmetricAlgorithm.CreateEncryptor(key, iv);
 			MemoryStream memoryStream = new MemoryStream();
@@ -44,7 +44,7 @@ namespace Licensing
 				// here comes from its own string-table entry, not from CurrentCode.
 				LicenseKeyProvider.BuildCurrentCode();
 			}
-			string text = StringTable.ard(1616);
+			string text = StringTable.GetString(1616);
 			// The prefix is added only for the current code, so the codes built when useCurrent is
 			// false never depend on KeyPrefix.
 			if (useCurrent && LicenseKeyProvider.KeyPrefix.Length > 0)
@@ -59,15 +59,15 @@ namespace Licensing
 			// and adds the same two hex digits each time.
 			for (int i = 0; i < 16; i++)
 			{
-				text += bytes[i].ToString(StringTable.ard(1578));
+				text += bytes[i].ToString(StringTable.GetString(1578));
 			}
-			text = StringTable.ard(1700) + text + StringTable.ard(1706);
+			text = StringTable.GetString(1700) + text + StringTable.GetString(1706);
 			// Each insert shifts the later positions by one, so 9, 14, 19 and 24 leave four
 			// characters between separators. The order of these inserts must stay as it is.
-			text = text.Insert(9, StringTable.ard(60));
-			text = text.Insert(14, StringTable.ard(60));
-			text = text.Insert(19, StringTable.ard(60));
-			text = text.Insert(24, StringTable.ard(60));
+			text = text.Insert(9, StringTable.GetString(60));
+			text = text.Insert(14, StringTable.GetString(60));
+			text = text.Insert(19, StringTable.GetString(60));
+			text = text.Insert(24, StringTable.GetString(60));
 			if (useCurrent)
 			{
 				LicenseKeyProvider.LastCode = text;
@@ -113,7 +113,7 @@ namespace Licensing
 			}
 			// The suffix is added before the prefix and before encryption. Changing either one
 			// changes every code this produces.
-			LicenseKeyProvider.CurrentCode += StringTable.ard(1712);
+			LicenseKeyProvider.CurrentCode += StringTable.GetString(1712);
 			if (LicenseKeyProvider.KeyPrefix.Length > 0)
 			{
 				LicenseKeyProvider.CurrentCode = LicenseKeyProvider.KeyPrefix + LicenseKeyProvider.CurrentCode;
@@ -126,13 +126,13 @@ namespace Licensing
 			// methods in step or the codes will stop matching.
 			for (int i = 0; i < 16; i++)
 			{
-				LicenseKeyProvider.CurrentCode += bytes[i].ToString(StringTable.ard(1578));
+				LicenseKeyProvider.CurrentCode += bytes[i].ToString(StringTable.GetString(1578));
 			}
-			LicenseKeyProvider.CurrentCode = StringTable.ard(1700) + LicenseKeyProvider.CurrentCode + StringTable.ard(1706);
-			LicenseKeyProvider.CurrentCode = LicenseKeyProvider.CurrentCode.Insert(9, StringTable.ard(60));
-			LicenseKeyProvider.CurrentCode = LicenseKeyProvider.CurrentCode.Insert(14, StringTable.ard(60));
-			LicenseKeyProvider.CurrentCode = LicenseKeyProvider.CurrentCode.Insert(19, StringTable.ard(60));
-			LicenseKeyProvider.CurrentCode = LicenseKeyProvider.CurrentCode.Insert(24, StringTable.ard(60));
+			LicenseKeyProvider.CurrentCode = StringTable.GetString(1700) + LicenseKeyProvider.CurrentCode + StringTable.GetString(1706);
+			LicenseKeyProvider.CurrentCode = LicenseKeyProvider.CurrentCode.Insert(9, StringTable.GetString(60));
+			LicenseKeyProvider.CurrentCode = LicenseKeyProvider.CurrentCode.Insert(14, StringTable.GetString(60));
+			LicenseKeyProvider.CurrentCode = LicenseKeyProvider.CurrentCode.Insert(19, StringTable.GetString(60));
+			LicenseKeyProvider.CurrentCode = LicenseKeyProvider.CurrentCode.Insert(24, StringTable.GetString(60));
 			return LicenseKeyProvider.CurrentCode;
 		}
 
@@ -177,7 +177,7 @@ namespace Licensing
 
 		internal static bool VerifySignature(RsaVerifier verifier, byte[] data, byte[] signature)
 		{
-			return verifier.L51kbPc3dI(data, signature);
+			return verifier.VerifyData(data, signature);
 		}
 
 		internal static byte[] ReadFileBytes(string path)
@@ -210,7 +210,7 @@ namespace Licensing
 		{
 			// These are the standard Win32 values for generic read, shared read access and open
 			// existing. A missing file fails instead of being created.
-			uint handle = LicenseKeyProvider.CreateFile(directory + StringTable.ard(1796) + fileName, 2147483648U, 1U, IntPtr.Zero, 3U, 0U, IntPtr.Zero);
+			uint handle = LicenseKeyProvider.CreateFile(directory + StringTable.GetString(1796) + fileName, 2147483648U, 1U, IntPtr.Zero, 3U, 0U, IntPtr.Zero);
 			// This compares against the Win32 invalid handle value (-1 read as a uint).
 			if (handle == 4294967295U)
 			{
@@ -232,7 +232,7 @@ namespace Licensing
 			byte[] bytes = new ASCIIEncoding().GetBytes(content);
 			// These are generic write, shared write access and create always, so any existing file
 			// is truncated.
-			uint handle = LicenseKeyProvider.CreateFile(directory + StringTable.ard(1796) + fileName, 1073741824U, 2U, IntPtr.Zero, 2U, 0U, IntPtr.Zero);
+			uint handle = LicenseKeyProvider.CreateFile(directory + StringTable.GetString(1796) + fileName, 1073741824U, 2U, IntPtr.Zero, 2U, 0U, IntPtr.Zero);
 			bool success = LicenseKeyProvider.WriteFile(handle, bytes, (uint)bytes.Length, ref result, IntPtr.Zero);
 			LicenseKeyProvider.CloseHandle(handle);
 			if (!success)
@@ -252,7 +252,7 @@ namespace Licensing
 				try
 				{
 					string serial = string.Empty;
-					ManagementObjectCollection instances = new ManagementObjectSearcher(StringTable.ard(1802)).Get();
+					ManagementObjectCollection instances = new ManagementObjectSearcher(StringTable.GetString(1802)).Get();
 					foreach (ManagementObject managementObject in instances.OfType<ManagementObject>())
 					{
 						// Instances with a missing or empty serial are skipped. The first
@@ -261,7 +261,7 @@ namespace Licensing
 						{
 							try
 							{
-								serial = managementObject[StringTable.ard(1884)].ToString();
+								serial = managementObject[StringTable.GetString(1884)].ToString();
 								if (serial.Length == 0)
 								{
 									serial = string.Empty;
@@ -283,7 +283,7 @@ namespace Licensing
 					try
 					{
 						string serial = string.Empty;
-						ManagementClass managementClass = new ManagementClass(StringTable.ard(1910));
+						ManagementClass managementClass = new ManagementClass(StringTable.GetString(1910));
 						ManagementObjectCollection instances = managementClass.GetInstances();
 						foreach (ManagementObject managementObject in instances)
 						{
@@ -291,7 +291,7 @@ namespace Licensing
 							{
 								try
 								{
-									serial = managementObject.Properties[StringTable.ard(1884)].Value.ToString();
+									serial = managementObject.Properties[StringTable.GetString(1884)].Value.ToString();
 									if (serial.Length == 0)
 									{
 										serial = string.Empty;
@@ -330,10 +330,10 @@ namespace Licensing
 				LicenseKeyProvider.boardSerialLoaded = true;
 				try
 				{
-					ManagementObjectCollection managementObjectCollection = LicenseKeyProvider.GetWmiInstances(StringTable.ard(1944));
+					ManagementObjectCollection managementObjectCollection = LicenseKeyProvider.GetWmiInstances(StringTable.GetString(1944));
 					// Three properties are joined in a fixed order. A missing property adds
 					// nothing, so the result can be shorter on another machine.
-					LicenseKeyProvider.cachedBoardSerial = LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.ard(1978)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.ard(1996)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.ard(2024));
+					LicenseKeyProvider.cachedBoardSerial = LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.GetString(1978)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.GetString(1996)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.GetString(2024));
 				}
 				catch
 				{
@@ -356,7 +356,7 @@ namespace Licensing
 					if (text.Length == 0)
 					{
 						text = string.Empty;
-						ManagementClass managementClass = new ManagementClass(StringTable.ard(2052));
+						ManagementClass managementClass = new ManagementClass(StringTable.GetString(2052));
 						ManagementObjectCollection instances = managementClass.GetInstances();
 						foreach (ManagementObject managementObject in instances)
 						{
@@ -369,10 +369,10 @@ namespace Licensing
 								// Only an instance whose flag property is true and whose value is
 								// non-empty is taken. The value is upper-cased and has separators
 								// removed.
-								if (managementObject[StringTable.ard(2122)] != null && (bool)managementObject[StringTable.ard(2122)] && managementObject[StringTable.ard(2144)] != null && managementObject[StringTable.ard(2144)].ToString().Length > 0)
+								if (managementObject[StringTable.GetString(2122)] != null && (bool)managementObject[StringTable.GetString(2122)] && managementObject[StringTable.GetString(2144)] != null && managementObject[StringTable.GetString(2144)].ToString().Length > 0)
 								{
-									text = managementObject[StringTable.ard(2144)].ToString().ToUpper();
-									text = text.Replace(StringTable.ard(1796), "");
+									text = managementObject[StringTable.GetString(2144)].ToString().ToUpper();
+									text = text.Replace(StringTable.GetString(1796), "");
 								}
 							}
 							catch
@@ -406,14 +406,14 @@ namespace Licensing
 				try
 				{
 					List<string> list = new List<string>();
-					ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(StringTable.ard(2168));
+					ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(StringTable.GetString(2168));
 					foreach (ManagementObject managementObject in managementObjectSearcher.Get())
 					{
 						// This collects the addresses of WMI adapters whose property matches,
 						// stored without separators to compare with PhysicalAddress text.
-						if (managementObject[StringTable.ard(2396)].ToString().Contains(StringTable.ard(2422)))
+						if (managementObject[StringTable.GetString(2396)].ToString().Contains(StringTable.GetString(2422)))
 						{
-							string address = managementObject[StringTable.ard(2434)].ToString().Replace(StringTable.ard(1796), "");
+							string address = managementObject[StringTable.GetString(2434)].ToString().Replace(StringTable.GetString(1796), "");
 							list.Add(address);
 						}
 					}
@@ -440,7 +440,7 @@ namespace Licensing
 										{
 											if (i > 0)
 											{
-												formatted += StringTable.ard(60);
+												formatted += StringTable.GetString(60);
 											}
 											formatted += physicalAddress.Substring(i * 2, 2);
 										}
@@ -448,8 +448,8 @@ namespace Licensing
 										// from hash bytes 3 and 11. Any exception from the add is
 										// swallowed.
 										byte[] hash = StringTable.arb(Encoding.Unicode.GetBytes(formatted));
-										string key = hash[3].ToString(StringTable.ard(1578));
-										key += hash[11].ToString(StringTable.ard(1578));
+										string key = hash[3].ToString(StringTable.GetString(1578));
+										key += hash[11].ToString(StringTable.GetString(1578));
 										LicenseKeyProvider.licenseTable.Add(key, key);
 									}
 								}
@@ -478,7 +478,7 @@ namespace Licensing
 						{
 							if (i > 0)
 							{
-								formatted += StringTable.ard(60);
+								formatted += StringTable.GetString(60);
 							}
 							formatted += selectedAddress.Substring(i * 2, 2);
 						}
@@ -577,10 +577,10 @@ namespace Licensing
 				{
 					// The flag is set before the query, so a failure is never retried.
 					LicenseKeyProvider.hasKeyCache = true;
-					ManagementObjectCollection managementObjectCollection = LicenseKeyProvider.GetWmiInstances(StringTable.ard(2458));
+					ManagementObjectCollection managementObjectCollection = LicenseKeyProvider.GetWmiInstances(StringTable.GetString(2458));
 					// Four properties are joined in a fixed order. Any that are missing add
 					// nothing.
-					LicenseKeyProvider.cachedSystemId = LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.ard(1996)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.ard(2482)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.ard(2520)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.ard(2546));
+					LicenseKeyProvider.cachedSystemId = LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.GetString(1996)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.GetString(2482)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.GetString(2520)) + LicenseKeyProvider.ReadFirstProperty(managementObjectCollection, StringTable.GetString(2546));
 				}
 				catch
 				{
@@ -597,7 +597,7 @@ namespace Licensing
 				try
 				{
 					LicenseKeyProvider.hasMachineId = true;
-					LicenseKeyProvider.cachedVolumeSerial = LicenseKeyProvider.QueryWmiProperty(StringTable.ard(2564), StringTable.ard(2024));
+					LicenseKeyProvider.cachedVolumeSerial = LicenseKeyProvider.QueryWmiProperty(StringTable.GetString(2564), StringTable.GetString(2024));
 				}
 				catch
 				{

@@ -108,7 +108,7 @@ namespace Licensing
 					if (array3 != null && array3.Length >= 8)
 					{
 						byte[] array4 = new byte[0];
-						SymmetricAlgorithm symmetricAlgorithm = Utilities.StringTable.CreateAlgorithm();
+						SymmetricAlgorithm symmetricAlgorithm = Utilities.StringTable.CreateSymmetricAlgorithm();
 						symmetricAlgorithm.Mode = CipherMode.CBC;
 						ICryptoTransform transform = symmetricAlgorithm.CreateDecryptor(KeyTableA, KeyBuffer);
 						MemoryStream memoryStream = new MemoryStream();
@@ -138,11 +138,11 @@ namespace Licensing
 					}
 					else
 					{
-						if (Tracking.LicenseHost.GetInstance().GetMode() == LicenseModes.LicenseMode.HDD)
+						if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.HDD)
 						{
 							Tracking.LicenseHost.GetInstance().NotifyHost(LicenseCodes.LicenseEvent.HeartbeatTimeout);
 						}
-						if (Tracking.LicenseHost.GetInstance().GetMode() == LicenseModes.LicenseMode.ExternalAssembly)
+						if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.ExternalAssembly)
 						{
 							Tracking.LicenseHost.GetInstance().NotifyAssembly(LicenseCodes.LicenseEvent.HeartbeatTimeout);
 						}
@@ -170,7 +170,7 @@ namespace Licensing
 						if (array3 != null && array3.Length >= 8)
 						{
 							byte[] array4 = new byte[0];
-							SymmetricAlgorithm symmetricAlgorithm = Utilities.StringTable.CreateAlgorithm();
+							SymmetricAlgorithm symmetricAlgorithm = Utilities.StringTable.CreateSymmetricAlgorithm();
 							symmetricAlgorithm.Mode = CipherMode.CBC;
 							ICryptoTransform transform = symmetricAlgorithm.CreateDecryptor(KeyTableA, KeyBuffer);
 							MemoryStream memoryStream = new MemoryStream();
@@ -261,78 +261,78 @@ namespace Licensing
 							if (keyIndexes == null)
 							{
 								Dictionary<string, int> dictionary = new Dictionary<string, int>(72);
-								dictionary.Add(Utilities.StringTable.Get(6682), 0);
-								dictionary.Add(Utilities.StringTable.Get(6726), 1);
-								dictionary.Add(Utilities.StringTable.Get(6760), 2);
-								dictionary.Add(Utilities.StringTable.Get(6802), 3);
-								dictionary.Add(Utilities.StringTable.Get(6830), 4);
-								dictionary.Add(Utilities.StringTable.Get(6850), 5);
-								dictionary.Add(Utilities.StringTable.Get(6872), 6);
-								dictionary.Add(Utilities.StringTable.Get(6894), 7);
-								dictionary.Add(Utilities.StringTable.Get(6920), 8);
-								dictionary.Add(Utilities.StringTable.Get(6948), 9);
-								dictionary.Add(Utilities.StringTable.Get(6958), 10);
-								dictionary.Add(Utilities.StringTable.Get(6968), 11);
-								dictionary.Add(Utilities.StringTable.Get(6980), 12);
-								dictionary.Add(Utilities.StringTable.Get(6988), 13);
-								dictionary.Add(Utilities.StringTable.Get(7012), 14);
-								dictionary.Add(Utilities.StringTable.Get(7038), 15);
-								dictionary.Add(Utilities.StringTable.Get(7064), 16);
-								dictionary.Add(Utilities.StringTable.Get(7074), 17);
-								dictionary.Add(Utilities.StringTable.Get(7096), 18);
-								dictionary.Add(Utilities.StringTable.Get(7124), 19);
-								dictionary.Add(Utilities.StringTable.Get(7144), 20);
-								dictionary.Add(Utilities.StringTable.Get(7174), 21);
-								dictionary.Add(Utilities.StringTable.Get(7208), 22);
-								dictionary.Add(Utilities.StringTable.Get(7242), 23);
-								dictionary.Add(Utilities.StringTable.Get(7266), 24);
-								dictionary.Add(Utilities.StringTable.Get(7310), 25);
-								dictionary.Add(Utilities.StringTable.Get(7342), 26);
-								dictionary.Add(Utilities.StringTable.Get(7380), 27);
-								dictionary.Add(Utilities.StringTable.Get(7412), 28);
-								dictionary.Add(Utilities.StringTable.Get(7456), 29);
-								dictionary.Add(Utilities.StringTable.Get(7488), 30);
-								dictionary.Add(Utilities.StringTable.Get(7532), 31);
-								dictionary.Add(Utilities.StringTable.Get(7556), 32);
-								dictionary.Add(Utilities.StringTable.Get(7592), 33);
-								dictionary.Add(Utilities.StringTable.Get(7610), 34);
-								dictionary.Add(Utilities.StringTable.Get(7640), 35);
-								dictionary.Add(Utilities.StringTable.Get(7664), 36);
-								dictionary.Add(Utilities.StringTable.Get(7700), 37);
-								dictionary.Add(Utilities.StringTable.Get(7722), 38);
-								dictionary.Add(Utilities.StringTable.Get(7756), 39);
-								dictionary.Add(Utilities.StringTable.Get(7772), 40);
-								dictionary.Add(Utilities.StringTable.Get(7820), 41);
-								dictionary.Add(Utilities.StringTable.Get(7874), 42);
-								dictionary.Add(Utilities.StringTable.Get(7900), 43);
-								dictionary.Add(Utilities.StringTable.Get(7934), 44);
-								dictionary.Add(Utilities.StringTable.Get(7982), 45);
-								dictionary.Add(Utilities.StringTable.Get(8008), 46);
-								dictionary.Add(Utilities.StringTable.Get(8034), 47);
-								dictionary.Add(Utilities.StringTable.Get(8072), 48);
-								dictionary.Add(Utilities.StringTable.Get(8118), 49);
-								dictionary.Add(Utilities.StringTable.Get(8154), 50);
-								dictionary.Add(Utilities.StringTable.Get(8184), 51);
-								dictionary.Add(Utilities.StringTable.Get(8208), 52);
-								dictionary.Add(Utilities.StringTable.Get(8248), 53);
-								dictionary.Add(Utilities.StringTable.Get(8288), 54);
-								dictionary.Add(Utilities.StringTable.Get(8332), 55);
-								dictionary.Add(Utilities.StringTable.Get(8364), 56);
-								dictionary.Add(Utilities.StringTable.Get(8402), 57);
-								dictionary.Add(Utilities.StringTable.Get(8440), 58);
-								dictionary.Add(Utilities.StringTable.Get(8490), 59);
-								dictionary.Add(Utilities.StringTable.Get(8548), 60);
-								dictionary.Add(Utilities.StringTable.Get(8596), 61);
-								dictionary.Add(Utilities.StringTable.Get(8638), 62);
-								dictionary.Add(Utilities.StringTable.Get(8674), 63);
-								dictionary.Add(Utilities.StringTable.Get(8726), 64);
-								dictionary.Add(Utilities.StringTable.Get(8782), 65);
-								dictionary.Add(Utilities.StringTable.Get(8834), 66);
-								dictionary.Add(Utilities.StringTable.Get(8878), 67);
-								dictionary.Add(Utilities.StringTable.Get(8908), 68);
-								dictionary.Add(Utilities.StringTable.Get(8952), 69);
-								dictionary.Add(Utilities.StringTable.Get(8996), 70);
-								dictionary.Add(Utilities.StringTable.Get(9022), 71);
+								dictionary.Add(Utilities.StringTable.GetString(6682), 0);
+								dictionary.Add(Utilities.StringTable.GetString(6726), 1);
+								dictionary.Add(Utilities.StringTable.GetString(6760), 2);
+								dictionary.Add(Utilities.StringTable.GetString(6802), 3);
+								dictionary.Add(Utilities.StringTable.GetString(6830), 4);
+								dictionary.Add(Utilities.StringTable.GetString(6850), 5);
+								dictionary.Add(Utilities.StringTable.GetString(6872), 6);
+								dictionary.Add(Utilities.StringTable.GetString(6894), 7);
+								dictionary.Add(Utilities.StringTable.GetString(6920), 8);
+								dictionary.Add(Utilities.StringTable.GetString(6948), 9);
+								dictionary.Add(Utilities.StringTable.GetString(6958), 10);
+								dictionary.Add(Utilities.StringTable.GetString(6968), 11);
+								dictionary.Add(Utilities.StringTable.GetString(6980), 12);
+								dictionary.Add(Utilities.StringTable.GetString(6988), 13);
+								dictionary.Add(Utilities.StringTable.GetString(7012), 14);
+								dictionary.Add(Utilities.StringTable.GetString(7038), 15);
+								dictionary.Add(Utilities.StringTable.GetString(7064), 16);
+								dictionary.Add(Utilities.StringTable.GetString(7074), 17);
+								dictionary.Add(Utilities.StringTable.GetString(7096), 18);
+								dictionary.Add(Utilities.StringTable.GetString(7124), 19);
+								dictionary.Add(Utilities.StringTable.GetString(7144), 20);
+								dictionary.Add(Utilities.StringTable.GetString(7174), 21);
+								dictionary.Add(Utilities.StringTable.GetString(7208), 22);
+								dictionary.Add(Utilities.StringTable.GetString(7242), 23);
+								dictionary.Add(Utilities.StringTable.GetString(7266), 24);
+								dictionary.Add(Utilities.StringTable.GetString(7310), 25);
+								dictionary.Add(Utilities.StringTable.GetString(7342), 26);
+								dictionary.Add(Utilities.StringTable.GetString(7380), 27);
+								dictionary.Add(Utilities.StringTable.GetString(7412), 28);
+								dictionary.Add(Utilities.StringTable.GetString(7456), 29);
+								dictionary.Add(Utilities.StringTable.GetString(7488), 30);
+								dictionary.Add(Utilities.StringTable.GetString(7532), 31);
+								dictionary.Add(Utilities.StringTable.GetString(7556), 32);
+								dictionary.Add(Utilities.StringTable.GetString(7592), 33);
+								dictionary.Add(Utilities.StringTable.GetString(7610), 34);
+								dictionary.Add(Utilities.StringTable.GetString(7640), 35);
+								dictionary.Add(Utilities.StringTable.GetString(7664), 36);
+								dictionary.Add(Utilities.StringTable.GetString(7700), 37);
+								dictionary.Add(Utilities.StringTable.GetString(7722), 38);
+								dictionary.Add(Utilities.StringTable.GetString(7756), 39);
+								dictionary.Add(Utilities.StringTable.GetString(7772), 40);
+								dictionary.Add(Utilities.StringTable.GetString(7820), 41);
+								dictionary.Add(Utilities.StringTable.GetString(7874), 42);
+								dictionary.Add(Utilities.StringTable.GetString(7900), 43);
+								dictionary.Add(Utilities.StringTable.GetString(7934), 44);
+								dictionary.Add(Utilities.StringTable.GetString(7982), 45);
+								dictionary.Add(Utilities.StringTable.GetString(8008), 46);
+								dictionary.Add(Utilities.StringTable.GetString(8034), 47);
+								dictionary.Add(Utilities.StringTable.GetString(8072), 48);
+								dictionary.Add(Utilities.StringTable.GetString(8118), 49);
+								dictionary.Add(Utilities.StringTable.GetString(8154), 50);
+								dictionary.Add(Utilities.StringTable.GetString(8184), 51);
+								dictionary.Add(Utilities.StringTable.GetString(8208), 52);
+								dictionary.Add(Utilities.StringTable.GetString(8248), 53);
+								dictionary.Add(Utilities.StringTable.GetString(8288), 54);
+								dictionary.Add(Utilities.StringTable.GetString(8332), 55);
+								dictionary.Add(Utilities.StringTable.GetString(8364), 56);
+								dictionary.Add(Utilities.StringTable.GetString(8402), 57);
+								dictionary.Add(Utilities.StringTable.GetString(8440), 58);
+								dictionary.Add(Utilities.StringTable.GetString(8490), 59);
+								dictionary.Add(Utilities.StringTable.GetString(8548), 60);
+								dictionary.Add(Utilities.StringTable.GetString(8596), 61);
+								dictionary.Add(Utilities.StringTable.GetString(8638), 62);
+								dictionary.Add(Utilities.StringTable.GetString(8674), 63);
+								dictionary.Add(Utilities.StringTable.GetString(8726), 64);
+								dictionary.Add(Utilities.StringTable.GetString(8782), 65);
+								dictionary.Add(Utilities.StringTable.GetString(8834), 66);
+								dictionary.Add(Utilities.StringTable.GetString(8878), 67);
+								dictionary.Add(Utilities.StringTable.GetString(8908), 68);
+								dictionary.Add(Utilities.StringTable.GetString(8952), 69);
+								dictionary.Add(Utilities.StringTable.GetString(8996), 70);
+								dictionary.Add(Utilities.StringTable.GetString(9022), 71);
 								keyIndexes = dictionary;
 							}
 							if (keyIndexes.TryGetValue(text, out int value))
@@ -619,7 +619,7 @@ namespace Licensing
 									string[] array3 = bev.Split(separator2);
 									for (int j = 0; j < array3.Length / 2; j++)
 									{
-										Attributes.Add(array3[j * 2].Replace(Utilities.StringTable.Get(9052), Utilities.StringTable.Get(4064)), array3[j * 2 + 1].Replace(Utilities.StringTable.Get(9052), Utilities.StringTable.Get(4064)));
+										Attributes.Add(array3[j * 2].Replace(Utilities.StringTable.GetString(9052), Utilities.StringTable.GetString(4064)), array3[j * 2 + 1].Replace(Utilities.StringTable.GetString(9052), Utilities.StringTable.GetString(4064)));
 									}
 									break;
 								}
@@ -648,7 +648,7 @@ namespace Licensing
 			}
 			internal bool ParseBoolean(string me)
 			{
-				if (me == Utilities.StringTable.Get(296))
+				if (me == Utilities.StringTable.GetString(296))
 				{
 					return true;
 				}
@@ -675,14 +675,14 @@ namespace Licensing
 				string str = me.Substring(0, 4);
 				string str2 = me.Substring(4, 2);
 				string str3 = me.Substring(6, 2);
-				string text = Utilities.StringTable.Get(4048);
-				string text2 = Utilities.StringTable.Get(296);
+				string text = Utilities.StringTable.GetString(4048);
+				string text2 = Utilities.StringTable.GetString(296);
 				if (me.Length > 8)
 				{
 					text = me.Substring(8, 2);
 					text2 = me.Substring(10, 2);
 				}
-				bool flag = me.EndsWith(Utilities.StringTable.Get(4054));
+				bool flag = me.EndsWith(Utilities.StringTable.GetString(4054));
 				if (flag)
 				{
 					return new DateTime(Convert.ToInt32(str), Convert.ToInt32(str2), Convert.ToInt32(str3), Convert.ToInt32(text), Convert.ToInt32(text2), 0, DateTimeKind.Utc).ToLocalTime();
@@ -746,7 +746,7 @@ namespace Licensing
 			[return: XmlElement(DataType = "base64Binary")]
 			public byte[] Activate([XmlElement(DataType = "base64Binary")] byte[] license)
 			{
-				object[] array = Invoke(Utilities.StringTable.Get(9068), new object[1]
+				object[] array = Invoke(Utilities.StringTable.GetString(9068), new object[1]
 				{
 					license
 				});
@@ -755,7 +755,7 @@ namespace Licensing
 
 			public IAsyncResult BeginActivate(byte[] license, AsyncCallback callback, object asyncState)
 			{
-				return BeginInvoke(Utilities.StringTable.Get(9068), new object[1]
+				return BeginInvoke(Utilities.StringTable.GetString(9068), new object[1]
 				{
 					license
 				}, callback, asyncState);
@@ -778,7 +778,7 @@ namespace Licensing
 				{
 					activateCallback = OnActivateOperationCompleted;
 				}
-				InvokeAsync(Utilities.StringTable.Get(9068), new object[1]
+				InvokeAsync(Utilities.StringTable.GetString(9068), new object[1]
 				{
 					license
 				}, activateCallback, userState);

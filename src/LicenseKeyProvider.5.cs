@@ -135,7 +135,7 @@ namespace Licensing
         SessionId = sessionId;
         GraceSeconds = graceSeconds;
         Label = label;
-        yBluy8eJD = option;
+        CheckInterval = option;
         Policy = policy;
         Channel = channel;
         // The grace window counts from construction until the first verified reply.
@@ -313,7 +313,7 @@ namespace Licensing
             Array.Copy(ExtraData, 0, buffer, 0x21, ExtraData.Length);
             // A reply counts only if it is at least 8 bytes, passes VerifyResponse and echoes this
             // call's nonce and SessionId; any other reply leaves LastVerified unchanged.
-            byte[] buffer3 = Channel.EIGwTGOrLkVIf0FnPhJw9iR(buffer);
+            byte[] buffer3 = Channel.RequestSerialKey(buffer);
             if ((buffer3 != null) && (buffer3.Length >= 8))
             {
               byte[] inArray = buffer3;
@@ -358,19 +358,19 @@ namespace Licensing
         // reply at 10:00:00, the session lapses on the first beat after 10:05:00.
         if ((DateTime.Now - LastVerified).TotalSeconds > GraceSeconds)
         {
-          if (Tracking.LicenseHost.GetInstance().IsConnect)
+          if (Tracking.LicenseHost.GetInstance().IsDeferred)
           {
-            Tracking.LicenseHost.GetInstance().LocationService = LicenseCodes.LicenseEvent.ConnectionLost;
+            Tracking.LicenseHost.GetInstance().PendingEvent = LicenseCodes.LicenseEvent.ConnectionLost;
           }
           else
           {
-            if (Tracking.LicenseHost.GetInstance().GetSettingParametr() == LicenseModes.LicenseMode.HDD)
+            if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.HDD)
             {
-              Tracking.LicenseHost.GetInstance().SetContext(LicenseCodes.LicenseEvent.ConnectionLost);
+              Tracking.LicenseHost.GetInstance().NotifyHost(LicenseCodes.LicenseEvent.ConnectionLost);
             }
-            if (Tracking.LicenseHost.GetInstance().GetSettingParametr() == LicenseModes.LicenseMode.ExternalAssembly)
+            if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.ExternalAssembly)
             {
-              Tracking.LicenseHost.GetInstance().SetExternalContext(LicenseCodes.LicenseEvent.ConnectionLost);
+              Tracking.LicenseHost.GetInstance().NotifyAssembly(LicenseCodes.LicenseEvent.ConnectionLost);
             }
           }
           // The timer is stopped before the session is removed and the host notified, so no
@@ -378,7 +378,7 @@ namespace Licensing
           StopHeartbeat();
           Tracking.LicenseHost.RemoveSession(ServerPath);
           Tracking.LicenseHost.NotifyStatusChanged();
-          HandleLicenseLost(Policy);
+          HandleFailure(Policy);
         }
       }
 
@@ -459,19 +459,19 @@ namespace Licensing
               {
                 if ((this.Settings != null) && this.Settings.AllowPrint)
                 {
-                  Tracking.LicenseHost.GetInstance().SetEvent(LicenseCodes.LicenseEvent.ReadOnlyMode);
+                  Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.ReadOnlyMode);
                 }
                 else
                 {
-                  Tracking.LicenseHost.GetInstance().SetEvent(LicenseCodes.LicenseEvent.Expired);
+                  Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.Expired);
                 }
-                if (Tracking.LicenseHost.GetInstance().GetSettingParametr() == LicenseModes.LicenseMode.HDD)
+                if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.HDD)
                 {
-                  Tracking.LicenseHost.GetInstance().SetContext(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
+                  Tracking.LicenseHost.GetInstance().NotifyHost(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
                 }
-                if (Tracking.LicenseHost.GetInstance().GetSettingParametr() == LicenseModes.LicenseMode.ExternalAssembly)
+                if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.ExternalAssembly)
                 {
-                  Tracking.LicenseHost.GetInstance().SetExternalContext(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
+                  Tracking.LicenseHost.GetInstance().NotifyAssembly(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
                 }
                 // Disposed before the notice so no further ticks queue on SyncRoot while the
                 // notice is shown.
@@ -610,19 +610,19 @@ namespace Licensing
               {
                 if ((this.Settings != null) && this.Settings.AllowPrint)
                 {
-                  Tracking.LicenseHost.GetInstance().SetEvent(LicenseCodes.LicenseEvent.ReadOnlyMode);
+                  Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.ReadOnlyMode);
                 }
                 else
                 {
-                  Tracking.LicenseHost.GetInstance().SetEvent(LicenseCodes.LicenseEvent.Expired);
+                  Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.Expired);
                 }
-                if (Tracking.LicenseHost.GetInstance().GetSettingParametr() == LicenseModes.LicenseMode.HDD)
+                if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.HDD)
                 {
-                  Tracking.LicenseHost.GetInstance().SetContext(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
+                  Tracking.LicenseHost.GetInstance().NotifyHost(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
                 }
-                if (Tracking.LicenseHost.GetInstance().GetSettingParametr() == LicenseModes.LicenseMode.ExternalAssembly)
+                if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.ExternalAssembly)
                 {
-                  Tracking.LicenseHost.GetInstance().SetExternalContext(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
+                  Tracking.LicenseHost.GetInstance().NotifyAssembly(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
                 }
                 this.CheckTimer.Dispose();
                 if (this.Settings.ShowWarningsOnly)
@@ -731,19 +731,19 @@ namespace Licensing
           {
             if ((this.Settings != null) && this.Settings.AllowPrint)
             {
-              Tracking.LicenseHost.GetInstance().SetEvent(LicenseCodes.LicenseEvent.ReadOnlyMode);
+              Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.ReadOnlyMode);
             }
             else
             {
-              Tracking.LicenseHost.GetInstance().SetEvent(LicenseCodes.LicenseEvent.Expired);
+              Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.Expired);
             }
-            if (Tracking.LicenseHost.GetInstance().GetSettingParametr() == LicenseModes.LicenseMode.HDD)
+            if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.HDD)
             {
-              Tracking.LicenseHost.GetInstance().SetContext(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
+              Tracking.LicenseHost.GetInstance().NotifyHost(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
             }
-            if (Tracking.LicenseHost.GetInstance().GetSettingParametr() == LicenseModes.LicenseMode.ExternalAssembly)
+            if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.ExternalAssembly)
             {
-              Tracking.LicenseHost.GetInstance().SetExternalContext(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
+              Tracking.LicenseHost.GetInstance().NotifyAssembly(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
             }
             if (this.Settings.AllowSync)
             {

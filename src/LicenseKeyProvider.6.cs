@@ -34,7 +34,7 @@ namespace Licensing
 						{
 							if (this.Settings != null && this.Settings.AllowPrint)
 							{
-								Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.ExpiredPrintAllowed);
+								Tracking.LicenseHost.GetInstance().RaiseEvent(LicenseCodes.LicenseEvent.ReadOnlyMode);
 							}
 							else
 							{
@@ -42,11 +42,11 @@ namespace Licensing
 							}
 							if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.HDD)
 							{
-								Tracking.LicenseHost.GetInstance().ReportHddExpiry(Tracking.LicenseHost.GetInstance().GetProductName());
+								Tracking.LicenseHost.GetInstance().NotifyHost(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
 							}
 							if (Tracking.LicenseHost.GetInstance().GetLicenseMode() == LicenseModes.LicenseMode.ExternalAssembly)
 							{
-								Tracking.LicenseHost.GetInstance().ReportExternalExpiry(Tracking.LicenseHost.GetInstance().GetProductName());
+								Tracking.LicenseHost.GetInstance().NotifyAssembly(Tracking.LicenseHost.GetInstance().GetCurrentEvent());
 							}
 							this.CheckTimer.Dispose();
 							if (this.Settings.AllowCrashReports)
@@ -77,7 +77,7 @@ namespace Licensing
 								}
 								LicenseKeyProvider.ShowMessage(text);
 							}
-							Tracking.LicenseHost.OnEvaluationExpired();
+							Tracking.LicenseHost.Shutdown();
 							if (this.Settings.ShowErrorDialog)
 							{
 								try
@@ -187,21 +187,21 @@ namespace Licensing
 					else
 					{
 						string name = reader.Name;
-						if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9088), ref this.Modulus))
+						if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.GetString(9088), ref this.Modulus))
 						{
-							if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9106), ref this.Exponent))
+							if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.GetString(9106), ref this.Exponent))
 							{
-								if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9126), ref this.P))
+								if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.GetString(9126), ref this.P))
 								{
-									if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9132), ref this.Q))
+									if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.GetString(9132), ref this.Q))
 									{
-										if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9138), ref this.DP))
+										if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.GetString(9138), ref this.DP))
 										{
-											if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9146), ref this.DQ))
+											if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.GetString(9146), ref this.DQ))
 											{
-												if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(9154), ref this.InverseQ))
+												if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.GetString(9154), ref this.InverseQ))
 												{
-													if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.ard(3992), ref this.D))
+													if (!this.ReadBigNumberElement(reader, name, Utilities.StringTable.GetString(3992), ref this.D))
 													{
 														reader.ReadString();
 													}
@@ -249,16 +249,16 @@ namespace Licensing
 			{
 				if (c.Length != this.KeySizeBytes)
 				{
-					throw new ArgumentException(Utilities.StringTable.ard(9174));
+					throw new ArgumentException(Utilities.StringTable.GetString(9174));
 				}
 				if (object.ReferenceEquals(this.Modulus, null))
 				{
-					throw new ArgumentException(Utilities.StringTable.ard(9246));
+					throw new ArgumentException(Utilities.StringTable.GetString(9246));
 				}
 				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(c);
 				if (value >= this.Modulus)
 				{
-					throw new ArgumentException(Utilities.StringTable.ard(9272));
+					throw new ArgumentException(Utilities.StringTable.GetString(9272));
 				}
 				value = value.ModPow(this.Exponent, this.Modulus);
 				return this.PadToLength(value.ToByteArray(), this.KeySizeBytes);
@@ -268,16 +268,16 @@ namespace Licensing
 			{
 				if (c.Length != this.KeySizeBytes)
 				{
-					throw new ArgumentException(Utilities.StringTable.ard(9174));
+					throw new ArgumentException(Utilities.StringTable.GetString(9174));
 				}
 				if (object.ReferenceEquals(this.D, null))
 				{
-					throw new ArgumentException(Utilities.StringTable.ard(9318));
+					throw new ArgumentException(Utilities.StringTable.GetString(9318));
 				}
 				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(c);
 				if (value >= this.Modulus)
 				{
-					throw new ArgumentException(Utilities.StringTable.ard(9272));
+					throw new ArgumentException(Utilities.StringTable.GetString(9272));
 				}
 				value = value.ModPow(this.D, this.Modulus);
 				return this.PadToLength(value.ToByteArray(), this.KeySizeBytes);
@@ -345,7 +345,7 @@ namespace Licensing
 			{
 				get
 				{
-					return Utilities.StringTable.ard(9360);
+					return Utilities.StringTable.GetString(9360);
 				}
 			}
 
@@ -353,7 +353,7 @@ namespace Licensing
 			{
 				get
 				{
-					return Utilities.StringTable.ard(9394);
+					return Utilities.StringTable.GetString(9394);
 				}
 			}
 
@@ -541,7 +541,7 @@ namespace Licensing
 			{
 				if (c < 0)
 				{
-					throw new ArgumentOutOfRangeException(Utilities.StringTable.ard(9482));
+					throw new ArgumentOutOfRangeException(Utilities.StringTable.GetString(9482));
 				}
 				return new LicenseKeyProvider.BigNumber((uint)c);
 			}
@@ -628,11 +628,11 @@ namespace Licensing
 				}
 				if (c.words.Length < c.wordCount)
 				{
-					throw new IndexOutOfRangeException(Utilities.StringTable.ard(9496));
+					throw new IndexOutOfRangeException(Utilities.StringTable.GetString(9496));
 				}
 				if (e.words.Length < e.wordCount)
 				{
-					throw new IndexOutOfRangeException(Utilities.StringTable.ard(9532));
+					throw new IndexOutOfRangeException(Utilities.StringTable.GetString(9532));
 				}
 				LicenseKeyProvider.BigNumber product = new LicenseKeyProvider.BigNumber(LicenseKeyProvider.BigNumber.CompareResult.Greater, c.wordCount + e.wordCount);
 				LicenseKeyProvider.BigNumber.BigNumberMath.MultiplyWords(c.words, 0u, c.wordCount, e.words, 0u, e.wordCount, product.words, 0u);
@@ -686,7 +686,7 @@ namespace Licensing
 			{
 				if (c < 0)
 				{
-					throw new IndexOutOfRangeException(Utilities.StringTable.ard(9568));
+					throw new IndexOutOfRangeException(Utilities.StringTable.GetString(9568));
 				}
 				uint num = (uint)(c >> 5);
 				byte b = (byte)(c & 31);

@@ -167,7 +167,7 @@ namespace Licensing
 				try
 				{
 					Monitor.Enter(LicenseKeyProvider.SyncRoot, ref lockTaken);
-					new LicenseKeyProvider().ResolveLicense(null, Type.GetTypeFromHandle(ResourceTokens.e53w34m968awCm9P85taUZe(33554599)), true, true,
+					new LicenseKeyProvider().ResolveLicense(null, Type.GetTypeFromHandle(ResourceTokens.ResolveTypeHandle(33554599)), true, true,
 						false, false, false, "", "", null, false, false, false);
 					LicenseHost.yXyJL59PCL();
 				}
@@ -305,18 +305,18 @@ namespace Licensing
 			// The directory comes from the current licence context, so the same name can resolve
 			// to a different folder at design time than at run time.
 			string designTimePath = GetLicenseDirectory(LicenseManager.CurrentContext);
-			return string.Format(StringTable.ard(0), designTimePath, Assembly.GetAssembly(typeof(LicenseKeyProvider)).GetName().Name + StringTable.ard(26) + param);
+			return string.Format(StringTable.GetString(0), designTimePath, Assembly.GetAssembly(typeof(LicenseKeyProvider)).GetName().Name + StringTable.GetString(26) + param);
 		}
 		internal static string BuildLicenseBackupPath(string param)
 		{
 			string designTimePath = GetLicenseDirectory(LicenseManager.CurrentContext);
-			return string.Format(StringTable.ard(32), designTimePath, Assembly.GetAssembly(typeof(LicenseKeyProvider)).GetName().Name + StringTable.ard(26) + param);
+			return string.Format(StringTable.GetString(32), designTimePath, Assembly.GetAssembly(typeof(LicenseKeyProvider)).GetName().Name + StringTable.GetString(26) + param);
 		}
 		internal static string BuildTempPath(string param)
 		{
 			// Same naming as BuildLicensePath, but placed under the user's temp folder instead of
 			// next to the assembly.
-			return string.Format(StringTable.ard(0), Path.GetTempPath(), Assembly.GetAssembly(typeof(LicenseKeyProvider)).GetName().Name + StringTable.ard(26) + param);
+			return string.Format(StringTable.GetString(0), Path.GetTempPath(), Assembly.GetAssembly(typeof(LicenseKeyProvider)).GetName().Name + StringTable.GetString(26) + param);
 		}
 
 		internal static string ComputeHashHex(string s)
@@ -333,7 +333,7 @@ namespace Licensing
 
 			// BitConverter.ToString gives dash-separated pairs such as "0A-1B". The replace strips
 			// the separator given by string-table entry 60.
-			return BitConverter.ToString(bHash).Replace(StringTable.ard(60), "");
+			return BitConverter.ToString(bHash).Replace(StringTable.GetString(60), "");
 		}
 
 		internal static string GetLicenseDirectory(LicenseContext lc)
@@ -356,9 +356,9 @@ namespace Licensing
 			designTimeDir = typeof(LicenseKeyProvider).Assembly.CodeBase;
 			// If CodeBase does not start with the prefix in entry 66, the loaded module's full
 			// path is used instead.
-			if (designTimeDir.StartsWith(StringTable.ard(66)))
+			if (designTimeDir.StartsWith(StringTable.GetString(66)))
 			{
-				designTimeDir = designTimeDir.Replace(StringTable.ard(66), "");
+				designTimeDir = designTimeDir.Replace(StringTable.GetString(66), "");
 			}
 			else
 			{
@@ -415,7 +415,7 @@ namespace Licensing
 		{
 			// A maxValue of 0 always yields 0. Negative values throw.
 			if (maxValue < 0)
-				throw new Exception(StringTable.ard(86) + maxValue.ToString() + StringTable.ard(112));
+				throw new Exception(StringTable.GetString(86) + maxValue.ToString() + StringTable.GetString(112));
 
 			uint t = rngStateA ^ (rngStateA << 11);
 			rngStateA = rngStateB; rngStateB = rngStateC; rngStateC = rngStateD;
@@ -444,7 +444,7 @@ namespace Licensing
 		private int NextRandomRangeCore(int minValue, int maxValue)
 		{
 			if (minValue > maxValue)
-				throw new Exception(StringTable.ard(164));
+				throw new Exception(StringTable.GetString(164));
 
 			uint t = rngStateA ^ (rngStateA << 11);
 			rngStateA = rngStateB; rngStateB = rngStateC; rngStateC = rngStateD;
