@@ -106,12 +106,18 @@ namespace Licensing
 				}
 			}
 
-			realLicense = ResolveLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
+			try
+			{
+				realLicense = ResolveLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
+			}
+			finally
+			{
+				// Clears the re-entrancy guard once the synchronous resolve has returned or thrown
+				// (a refusal), so a later call is checked again.
+				LicenseKeyProvider.isResolving = false;
 
-			// Clears the re-entrancy guard only after the synchronous resolve has returned.
-			LicenseKeyProvider.isResolving = false;
-
-			LicenseHost.yXyJL59PCL();
+				LicenseHost.yXyJL59PCL();
+			}
 
 			return realLicense;
 		}
