@@ -70,8 +70,10 @@ namespace Licensing
 
 		private static License Refuse(Type type, object instance, bool allowExceptions)
 		{
+			// Mono's LicenseException(type, instance) reads the instance's type, so a null instance
+			// takes the constructor without one.
 			if (allowExceptions)
-				throw new LicenseException(type, instance);
+				throw instance == null ? new LicenseException(type) : new LicenseException(type, instance);
 			return null;
 		}
 
