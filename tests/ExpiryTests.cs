@@ -33,7 +33,7 @@ public class ExpiryTests : IDisposable
 
 	internal static License Grant(LicenseKeyProvider.LicenseSettings settings, LicenseKeyProvider.UsageRecord record)
 	{
-		return new LicenseKeyProvider().GrantLicense(settings, record, typeof(LicenseKeyProvider), null, true, true, false, null, false);
+		return new LicenseKeyProvider().GrantLicense(settings, record, typeof(LicenseKeyProvider), null, false, true, false, null, false);
 	}
 
 	[Fact]
@@ -128,7 +128,9 @@ public class ExpiryTests : IDisposable
 	{
 		LicenseHost.XKE3pusva7 = true;
 		LicenseKeyProvider.HeartbeatChecker2 renewal = new LicenseKeyProvider.HeartbeatChecker2(1, new byte[0], Guid.NewGuid(), -1, "http://127.0.0.1:1/", 0, new LicenseKeyProvider.LicenseSettings());
+		renewal.timer = new Timer(new TimerCallback(delegate { }));
 		renewal.CheckHeartbeat(null);
+		Assert.Null(renewal.timer);
 		Assert.Equal(LicenseEvent.HeartbeatTimeout, host.PendingEvent);
 		Assert.Null(host.HostEvent);
 		Assert.True(host.IsReleased);

@@ -15,8 +15,15 @@ public class UsageRecordTests
 
 	internal static void Remove(string name)
 	{
-		Registry.CurrentUser.DeleteSubKeyTree(LicenseConstants.RegistryPath + name + StringTable.GetString(290), false);
-		File.Delete(DataFile(name));
+		// A checker's timer may still be saving: the cleanup is best effort.
+		try
+		{
+			Registry.CurrentUser.DeleteSubKeyTree(LicenseConstants.RegistryPath + name + StringTable.GetString(290), false);
+			File.Delete(DataFile(name));
+		}
+		catch (Exception)
+		{
+		}
 		// The drive folder SaveUsageRecord makes for the name; nothing lands in it under Mono.
 		string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), (char)((name[0] > 26 ? name[0] & 15 : name[0]) + 65) + StringTable.GetString(328));
 		if (Directory.Exists(folder) && Directory.GetFileSystemEntries(folder).Length == 0)
