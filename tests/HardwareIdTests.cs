@@ -160,4 +160,28 @@ public class HardwareIdTests
 		Assert.False(Check(Alter(machine, 4), 0, AllOn(), out matched));
 		Assert.False(matched[4]);
 	}
+
+	[Fact]
+	public void KeyPrefixChangesTheCodesOfALicenceRequest()
+	{
+		string current = LicenseKeyProvider.BuildCurrentCode();
+		Assert.Equal(current, LicenseKeyProvider.BuildCurrentCode());
+		string code = LicenseKeyProvider.BuildLicenseCode(true);
+		Assert.Equal(code, LicenseKeyProvider.LastCode);
+		Assert.Equal(current, LicenseKeyProvider.CurrentCode);
+		string stored = LicenseKeyProvider.BuildLicenseCode(false);
+		LicenseKeyProvider.KeyPrefix = "ACME";
+		try
+		{
+			Assert.NotEqual(current, LicenseKeyProvider.BuildCurrentCode());
+			Assert.NotEqual(code, LicenseKeyProvider.BuildLicenseCode(true));
+			// The code of the stored record never depends on the prefix.
+			Assert.Equal(stored, LicenseKeyProvider.BuildLicenseCode(false));
+		}
+		finally
+		{
+			LicenseKeyProvider.KeyPrefix = "";
+			LicenseKeyProvider.BuildLicenseCode(true);
+		}
+	}
 }
