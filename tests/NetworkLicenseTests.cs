@@ -11,14 +11,15 @@ using Registry = Licensing.LicenseKeyProvider.ActiveLicenseRegistry;
 
 public class NetworkLicenseTests : IDisposable
 {
-	private readonly string address;
-	private readonly ServiceHost server;
+	// One server for the run, never closed: Mono's net.tcp listener, closed while an accept is
+	// pending, throws on a pool thread and ends the process.
+	private static readonly string address = "net.tcp://127.0.0.1:" + FreePort() + "/license";
+	private static readonly ServiceHost server = RefusingLicenseServer.Start(address);
 	private readonly LicenseHost host = LicenseHost.GetInstance();
 
 	public NetworkLicenseTests()
 	{
-		address = "net.tcp://127.0.0.1:" + FreePort() + "/license";
-		server = RefusingLicenseServer.Start(address);
+		Assert.Equal(CommunicationState.Opened, server.State);
 		host.CurrentEvent = host.HostEvent = host.AssemblyEvent = host.PendingEvent = null;
 		host.IsDeferred = false;
 	}
@@ -26,7 +27,6 @@ public class NetworkLicenseTests : IDisposable
 	public void Dispose()
 	{
 		Registry.CloseAll();
-		server.Abort();
 	}
 
 	private static int FreePort()
