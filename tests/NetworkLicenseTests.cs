@@ -94,11 +94,16 @@ public class NetworkLicenseTests : IDisposable
 		LicenseHost.StatusChanged += onChanged;
 		try
 		{
+			// Beats are sent one after the other from here: Mono's net.tcp server can stall when
+			// two channels open at once.
 			Registry session = Session(1);
-			session.HeartbeatTimer = new Timer(new TimerCallback(session.SendHeartbeat), null, 0, 400);
-			Thread.Sleep(300);
+			session.HeartbeatTimer = new Timer(new TimerCallback(session.SendHeartbeat));
+			session.SendHeartbeat(null);
 			Assert.Equal(CommunicationState.Opened, State(session));
-			Assert.True(changed.Wait(10000));
+			Assert.Equal(1, Registry.GetActiveCount());
+			Thread.Sleep(1100);
+			session.SendHeartbeat(null);
+			Assert.True(changed.IsSet);
 			Assert.Equal(0, Registry.GetActiveCount());
 			Assert.Null(session.HeartbeatTimer);
 			Assert.Equal(LicenseCodes.LicenseEvent.ConnectionLost, host.HostEvent);
