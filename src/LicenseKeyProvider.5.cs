@@ -122,8 +122,21 @@ namespace Licensing
 
       internal static void RegisterSession(string key, ActiveLicenseRegistry registry)
       {
-        // Dictionary.Add throws ArgumentException if the key is already registered.
-        Sessions.Add(key, registry);
+        bool lockTaken = false;
+        object syncObject = null;
+        try
+        {
+          Monitor.Enter(syncObject = Sessions, ref lockTaken);
+          // Dictionary.Add throws ArgumentException if the key is already registered.
+          Sessions.Add(key, registry);
+        }
+        finally
+        {
+          if (lockTaken)
+          {
+            Monitor.Exit(syncObject);
+          }
+        }
       }
 
       public ActiveLicenseRegistry(ulong productId, byte[] extraData, Guid sessionId, int graceSeconds, string label, int option, LicenseSettings policy, ILicenseService channel, ChannelFactory<ILicenseService> channelSource)

@@ -115,6 +115,23 @@ public class NetworkLicenseTests : IDisposable
 	}
 
 	[Fact]
+	public void ASessionIsRegisteredUnderTheRegistryLock()
+	{
+		// A heartbeat thread walks Sessions under its lock; a registration waits until it is done.
+		object sessions = typeof(Registry).GetField("Sessions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+		Thread register;
+		lock (sessions)
+		{
+			register = new Thread(() => Session(600));
+			register.Start();
+			Assert.False(register.Join(500));
+			Assert.Equal(0, Registry.GetActiveCount());
+		}
+		Assert.True(register.Join(5000));
+		Assert.Equal(1, Registry.GetActiveCount());
+	}
+
+	[Fact]
 	public void SessionsStopCloseAndPulseAsTheRegistrySays()
 	{
 		Registry first = Session(600), second = Session(600);
