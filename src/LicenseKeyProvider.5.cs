@@ -233,7 +233,7 @@ namespace Licensing
             // The fallback factory replaces ChannelSource, so later calls to EnsureChannel create
             // channels from it.
             ChannelSource = factory;
-            ChannelSource.CreateChannel();
+            Channel = ChannelSource.CreateChannel();
           }
           catch
           {
