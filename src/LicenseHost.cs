@@ -36,9 +36,9 @@ namespace Tracking
 		}
 
 		/// <summary>
-		/// Set when a resolution starts: events are held until yXyJL59PCL runs.
+		/// Set when a resolution starts: events are held until DeliverPendingEvent runs.
 		/// </summary>
-		internal static bool XKE3pusva7
+		internal static bool DeferEvents
 		{
 			set { instance.IsDeferred = value; }
 		}
@@ -46,7 +46,7 @@ namespace Tracking
 		/// <summary>
 		/// Runs when a resolution ends: delivers the event that waited meanwhile.
 		/// </summary>
-		internal static void yXyJL59PCL()
+		internal static void DeliverPendingEvent()
 		{
 			instance.IsDeferred = false;
 			if (instance.PendingEvent.HasValue)

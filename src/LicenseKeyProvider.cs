@@ -77,7 +77,7 @@ namespace Licensing
 		/// </summary>
 		public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
 		{
-			LicenseHost.XKE3pusva7 = true;
+			LicenseHost.DeferEvents = true;
 			License realLicense = null;
 			if (LicenseKeyProvider.isResolving)
 				return new LicenseInstance(this, "");
@@ -116,7 +116,7 @@ namespace Licensing
 				// (a refusal), so a later call is checked again.
 				LicenseKeyProvider.isResolving = false;
 
-				LicenseHost.yXyJL59PCL();
+				LicenseHost.DeliverPendingEvent();
 			}
 
 			return realLicense;
@@ -153,7 +153,7 @@ namespace Licensing
 			try
 			{
 				Monitor.Enter(LicenseKeyProvider.SyncRoot, ref lockTaken);
-				LicenseHost.yXyJL59PCL();
+				LicenseHost.DeliverPendingEvent();
 			}
 			finally
 			{
@@ -175,7 +175,7 @@ namespace Licensing
 					Monitor.Enter(LicenseKeyProvider.SyncRoot, ref lockTaken);
 					new LicenseKeyProvider().ResolveLicense(null, Type.GetTypeFromHandle(ResourceTokens.ResolveTypeHandle(33554599)), true, true,
 						false, false, false, "", "", null, false, false, false);
-					LicenseHost.yXyJL59PCL();
+					LicenseHost.DeliverPendingEvent();
 				}
 				finally
 				{

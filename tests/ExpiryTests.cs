@@ -126,7 +126,7 @@ public class ExpiryTests : IDisposable
 	[Fact]
 	public void EventsRaisedDuringAResolutionAreDeliveredAfterIt()
 	{
-		LicenseHost.XKE3pusva7 = true;
+		LicenseHost.DeferEvents = true;
 		LicenseKeyProvider.HeartbeatChecker2 renewal = new LicenseKeyProvider.HeartbeatChecker2(1, new byte[0], Guid.NewGuid(), -1, "http://127.0.0.1:1/", 0, new LicenseKeyProvider.LicenseSettings());
 		renewal.timer = new Timer(new TimerCallback(delegate { }));
 		renewal.CheckHeartbeat(null);
