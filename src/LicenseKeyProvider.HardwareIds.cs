@@ -57,7 +57,7 @@ namespace Licensing
 				else
 				{
 					// Hash bytes 3 and 11 of the UTF-16 text, as four upper-case hex digits.
-					byte[] hash = StringTable.arb(Encoding.Unicode.GetBytes(salt + values[i]));
+					byte[] hash = StringTable.ComputeMD5(Encoding.Unicode.GetBytes(salt + values[i]));
 					string code = hash[3].ToString("X2") + hash[11].ToString("X2");
 					if (i == 4)
 					{

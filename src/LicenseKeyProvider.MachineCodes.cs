@@ -447,7 +447,7 @@ namespace Licensing
 										// Every qualifying adapter adds a four-hex-digit key made
 										// from hash bytes 3 and 11. Any exception from the add is
 										// swallowed.
-										byte[] hash = StringTable.arb(Encoding.Unicode.GetBytes(formatted));
+										byte[] hash = StringTable.ComputeMD5(Encoding.Unicode.GetBytes(formatted));
 										string key = hash[3].ToString(StringTable.GetString(1578));
 										key += hash[11].ToString(StringTable.GetString(1578));
 										LicenseKeyProvider.licenseTable.Add(key, key);

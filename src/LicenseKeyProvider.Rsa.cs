@@ -327,7 +327,7 @@ namespace Licensing
 
 			public bool VerifyData(byte[] c, byte[] e)
 			{
-				byte[] c2 = Utilities.StringTable.arb(c);
+				byte[] c2 = Utilities.StringTable.ComputeMD5(c);
 				return this.VerifySignatureBlock(c2, e);
 			}
 

@@ -335,7 +335,7 @@ namespace Licensing
 			// differently on machines with other code pages.
 			byte[] data = System.Text.Encoding.Default.GetBytes(s);
 
-			byte[] bHash = StringTable.arb(data);
+			byte[] bHash = StringTable.ComputeMD5(data);
 
 			// BitConverter.ToString gives dash-separated pairs such as "0A-1B". The replace strips
 			// the separator given by string-table entry 60.

@@ -8,7 +8,7 @@ namespace Utilities
 		/// <summary>
 		/// The MD5 hash of the data (RsaVerifier compares its 16 bytes after the MD5 DigestInfo).
 		/// </summary>
-		internal static byte[] arb(byte[] data)
+		internal static byte[] ComputeMD5(byte[] data)
 		{
 			using (MD5 md5 = MD5.Create())
 				return md5.ComputeHash(data);
