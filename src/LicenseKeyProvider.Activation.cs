@@ -543,12 +543,12 @@ namespace Licensing
                     cachedPath = GetMachineCode(true, true, true, true, true, true, false);
                     cachedName = GetLocalIPAddress(true, true, true, true, true, true, false);
                     cachedTag = GetMACAddress(true, true, true, true, true, true, false);
-                    // Fallback order is board serial, then version tag, then disk serial. If all
+                    // Fallback order is board serial, then processor ID, then disk serial. If all
                     // three are empty, cachedOwner keeps its previous value.
                     if (cachedBoardSerial != null && cachedBoardSerial.Length > 0)
                         cachedOwner = cachedBoardSerial;
-                    else if (versionTag != null && versionTag.Length > 0)
-                        cachedOwner = versionTag;
+                    else if (cachedProcessorId != null && cachedProcessorId.Length > 0)
+                        cachedOwner = cachedProcessorId;
                     else if (cachedDiskSerial != null && cachedDiskSerial.Length > 0)
                         cachedOwner = cachedDiskSerial;
                     if (record == null)

@@ -13,9 +13,9 @@ namespace Licensing
 		internal static string GetMACAddress(bool segment1, bool segment2, bool segment3, bool segment4, bool segment0, bool segment5, bool useKept)
 		{
 			// This form has no salt, so its segment 2 is hashed from GetMacAddress with the same
-			// hash bytes as the adapter codes GetMacAddress puts in licenseTable.
+			// hash bytes as the adapter codes GetMacAddress puts in macAddressCodes.
 			return LicenseKeyProvider.BuildHardwareId(new bool[] { segment0, segment1, segment2, segment3, segment4, segment5 }, useKept ? LicenseKeyProvider.cachedTag : null, "",
-				new string[] { LicenseKeyProvider.GetBoardSerial(), LicenseKeyProvider.GetDiskSerial(), LicenseKeyProvider.GetMacAddress(), LicenseKeyProvider.GetSystemId(), LicenseKeyProvider.aye(), LicenseKeyProvider.GetVolumeSerial() });
+				new string[] { LicenseKeyProvider.GetBoardSerial(), LicenseKeyProvider.GetDiskSerial(), LicenseKeyProvider.GetMacAddress(), LicenseKeyProvider.GetSystemId(), LicenseKeyProvider.GetProcessorId(), LicenseKeyProvider.GetVolumeSerial() });
 		}
 
 		internal static string GetLocalIPAddress(bool segment1, bool segment2, bool segment3, bool segment4, bool segment0, bool segment5, bool useKept)
@@ -23,13 +23,13 @@ namespace Licensing
 			// Other lookups per segment and a salt of its own keep this form apart from the
 			// others even where every lookup is empty.
 			return LicenseKeyProvider.BuildHardwareId(new bool[] { segment0, segment1, segment2, segment3, segment4, segment5 }, useKept ? LicenseKeyProvider.cachedName : null, "IP",
-				new string[] { LicenseKeyProvider.GetProductUuid(), LicenseKeyProvider.GetBoardSerial(), LicenseKeyProvider.ayj(), LicenseKeyProvider.GetDiskSerial(), LicenseKeyProvider.GetSystemId(), LicenseKeyProvider.aye() });
+				new string[] { LicenseKeyProvider.GetProductUuid(), LicenseKeyProvider.GetBoardSerial(), LicenseKeyProvider.GetAdapterAddress(), LicenseKeyProvider.GetDiskSerial(), LicenseKeyProvider.GetSystemId(), LicenseKeyProvider.GetProcessorId() });
 		}
 
 		internal static string GetMachineCode(bool segment1, bool segment2, bool segment3, bool segment4, bool segment0, bool segment5, bool useKept)
 		{
 			return LicenseKeyProvider.BuildHardwareId(new bool[] { segment0, segment1, segment2, segment3, segment4, segment5 }, useKept ? LicenseKeyProvider.cachedPath : null, "MC",
-				new string[] { LicenseKeyProvider.GetSystemId(), LicenseKeyProvider.GetVolumeSerial(), LicenseKeyProvider.GetProductUuid(), LicenseKeyProvider.GetBoardSerial(), LicenseKeyProvider.GetDiskSerial(), LicenseKeyProvider.ayj() });
+				new string[] { LicenseKeyProvider.GetSystemId(), LicenseKeyProvider.GetVolumeSerial(), LicenseKeyProvider.GetProductUuid(), LicenseKeyProvider.GetBoardSerial(), LicenseKeyProvider.GetDiskSerial(), LicenseKeyProvider.GetAdapterAddress() });
 		}
 
 		/// <summary>
@@ -63,9 +63,9 @@ namespace Licensing
 					{
 						// Every segment-4 code computed on this machine, from any form, is kept as
 						// a candidate that IsIPAddressOnBlacklist accepts.
-						lock (LicenseKeyProvider.usageTable.SyncRoot)
+						lock (LicenseKeyProvider.segmentFourCodes.SyncRoot)
 						{
-							LicenseKeyProvider.usageTable[code] = code;
+							LicenseKeyProvider.segmentFourCodes[code] = code;
 						}
 					}
 					result += code;
@@ -76,52 +76,52 @@ namespace Licensing
 
 		internal static bool IsIPAddressOnBlacklist(string code)
 		{
-			return LicenseKeyProvider.usageTable.Contains(code);
+			return LicenseKeyProvider.segmentFourCodes.Contains(code);
 		}
 
 		internal static string GetSerialNumber()
 		{
-			if (!LicenseKeyProvider.hasEdition)
+			if (!LicenseKeyProvider.biosSerialLoaded)
 			{
 				try
 				{
-					LicenseKeyProvider.edition = LicenseKeyProvider.QueryWmiProperty("Win32_BIOS", "SerialNumber").Trim();
+					LicenseKeyProvider.cachedBiosSerial = LicenseKeyProvider.QueryWmiProperty("Win32_BIOS", "SerialNumber").Trim();
 				}
 				catch
 				{
-					LicenseKeyProvider.edition = "";
+					LicenseKeyProvider.cachedBiosSerial = "";
 				}
 				// The flag is set after the lookup, so no caller sees it set before the value.
-				LicenseKeyProvider.hasEdition = true;
+				LicenseKeyProvider.biosSerialLoaded = true;
 			}
 			// Callers compare with entry 230 to tell that the machine has no serial.
-			if (LicenseKeyProvider.edition.Length == 0)
+			if (LicenseKeyProvider.cachedBiosSerial.Length == 0)
 			{
 				return StringTable.GetString(230);
 			}
-			return LicenseKeyProvider.edition;
+			return LicenseKeyProvider.cachedBiosSerial;
 		}
 
-		private static string aye()
+		private static string GetProcessorId()
 		{
-			if (!LicenseKeyProvider.hasVersion)
+			if (!LicenseKeyProvider.processorIdLoaded)
 			{
 				try
 				{
-					LicenseKeyProvider.versionTag = LicenseKeyProvider.QueryWmiProperty("Win32_Processor", "ProcessorId");
+					LicenseKeyProvider.cachedProcessorId = LicenseKeyProvider.QueryWmiProperty("Win32_Processor", "ProcessorId");
 				}
 				catch
 				{
-					LicenseKeyProvider.versionTag = "";
+					LicenseKeyProvider.cachedProcessorId = "";
 				}
-				LicenseKeyProvider.hasVersion = true;
+				LicenseKeyProvider.processorIdLoaded = true;
 			}
-			return LicenseKeyProvider.versionTag;
+			return LicenseKeyProvider.cachedProcessorId;
 		}
 
-		private static string ayj()
+		private static string GetAdapterAddress()
 		{
-			if (!LicenseKeyProvider.hasExpiry)
+			if (!LicenseKeyProvider.adapterAddressLoaded)
 			{
 				string address = "";
 				IntPtr buffer = IntPtr.Zero;
@@ -159,10 +159,10 @@ namespace Licensing
 						Marshal.FreeHGlobal(buffer);
 					}
 				}
-				LicenseKeyProvider.expiryText = address;
-				LicenseKeyProvider.hasExpiry = true;
+				LicenseKeyProvider.cachedAdapterAddress = address;
+				LicenseKeyProvider.adapterAddressLoaded = true;
 			}
-			return LicenseKeyProvider.expiryText;
+			return LicenseKeyProvider.cachedAdapterAddress;
 		}
 	}
 }

@@ -86,7 +86,7 @@ namespace Licensing
 			}
 			else
 			{
-				// The fallbacks go from board to the aye source to disk serial. A source counts as
+				// The fallbacks go from board serial to processor ID to disk serial. A source counts as
 				// failed only if it throws. An empty result does not move on to the next source.
 				try
 				{
@@ -96,7 +96,7 @@ namespace Licensing
 				{
 					try
 					{
-						LicenseKeyProvider.CurrentCode = LicenseKeyProvider.aye();
+						LicenseKeyProvider.CurrentCode = LicenseKeyProvider.GetProcessorId();
 					}
 					catch
 					{
@@ -348,11 +348,11 @@ namespace Licensing
 
 		private static string GetProductUuid()
 		{
-			if (!LicenseKeyProvider.hasSerial)
+			if (!LicenseKeyProvider.productUuidLoaded)
 			{
 				try
 				{
-					string text = LicenseKeyProvider.ayj();
+					string text = LicenseKeyProvider.GetAdapterAddress();
 					if (text.Length == 0)
 					{
 						text = string.Empty;
@@ -385,7 +385,7 @@ namespace Licensing
 				catch
 				{
 				}
-				LicenseKeyProvider.hasSerial = true;
+				LicenseKeyProvider.productUuidLoaded = true;
 			}
 			if (LicenseKeyProvider.cachedProductUuid == string.Empty)
 			{
@@ -396,12 +396,12 @@ namespace Licensing
 
 		internal static bool MacAddressExists(string code)
 		{
-			return LicenseKeyProvider.licenseTable.Contains(code);
+			return LicenseKeyProvider.macAddressCodes.Contains(code);
 		}
 
 		private static string GetMacAddress()
 		{
-			if (!LicenseKeyProvider.hasProduct)
+			if (!LicenseKeyProvider.macAddressLoaded)
 			{
 				try
 				{
@@ -450,7 +450,7 @@ namespace Licensing
 										byte[] hash = StringTable.ComputeMD5(Encoding.Unicode.GetBytes(formatted));
 										string key = hash[3].ToString(StringTable.GetString(1578));
 										key += hash[11].ToString(StringTable.GetString(1578));
-										LicenseKeyProvider.licenseTable.Add(key, key);
+										LicenseKeyProvider.macAddressCodes.Add(key, key);
 									}
 								}
 							}
@@ -495,7 +495,7 @@ namespace Licensing
 				{
 					LicenseKeyProvider.cachedMacAddress = LicenseKeyProvider.GetProductUuid();
 				}
-				LicenseKeyProvider.hasProduct = true;
+				LicenseKeyProvider.macAddressLoaded = true;
 				if (LicenseKeyProvider.cachedMacAddress == string.Empty)
 				{
 					LicenseKeyProvider.cachedMacAddress = "";
@@ -571,12 +571,12 @@ namespace Licensing
 
 		private static string GetSystemId()
 		{
-			if (!LicenseKeyProvider.hasKeyCache)
+			if (!LicenseKeyProvider.systemIdLoaded)
 			{
 				try
 				{
 					// The flag is set before the query, so a failure is never retried.
-					LicenseKeyProvider.hasKeyCache = true;
+					LicenseKeyProvider.systemIdLoaded = true;
 					ManagementObjectCollection managementObjectCollection = LicenseKeyProvider.GetWmiInstances(StringTable.GetString(2458));
 					// Four properties are joined in a fixed order. Any that are missing add
 					// nothing.
@@ -592,11 +592,11 @@ namespace Licensing
 
 		private static string GetVolumeSerial()
 		{
-			if (!LicenseKeyProvider.hasMachineId)
+			if (!LicenseKeyProvider.volumeSerialLoaded)
 			{
 				try
 				{
-					LicenseKeyProvider.hasMachineId = true;
+					LicenseKeyProvider.volumeSerialLoaded = true;
 					LicenseKeyProvider.cachedVolumeSerial = LicenseKeyProvider.QueryWmiProperty(StringTable.GetString(2564), StringTable.GetString(2024));
 				}
 				catch

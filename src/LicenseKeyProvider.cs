@@ -227,21 +227,21 @@ namespace Licensing
 			LicenseKeyProvider.cachedBoardSerial = "";
 			LicenseKeyProvider.boardSerialLoaded = false;
 			LicenseKeyProvider.cachedProductUuid = "";
-			LicenseKeyProvider.hasSerial = false;
+			LicenseKeyProvider.productUuidLoaded = false;
 			LicenseKeyProvider.cachedMacAddress = "";
-			LicenseKeyProvider.hasProduct = false;
-			LicenseKeyProvider.licenseTable = new Hashtable();
+			LicenseKeyProvider.macAddressLoaded = false;
+			LicenseKeyProvider.macAddressCodes = new Hashtable();
 			LicenseKeyProvider.cachedSystemId = "";
-			LicenseKeyProvider.hasKeyCache = false;
+			LicenseKeyProvider.systemIdLoaded = false;
 			LicenseKeyProvider.cachedVolumeSerial = "";
-			LicenseKeyProvider.hasMachineId = false;
-			LicenseKeyProvider.versionTag = "";
-			LicenseKeyProvider.hasVersion = false;
-			LicenseKeyProvider.usageTable = new Hashtable();
-			LicenseKeyProvider.edition = "";
-			LicenseKeyProvider.hasEdition = false;
-			LicenseKeyProvider.expiryText = "";
-			LicenseKeyProvider.hasExpiry = false;
+			LicenseKeyProvider.volumeSerialLoaded = false;
+			LicenseKeyProvider.cachedProcessorId = "";
+			LicenseKeyProvider.processorIdLoaded = false;
+			LicenseKeyProvider.segmentFourCodes = new Hashtable();
+			LicenseKeyProvider.cachedBiosSerial = "";
+			LicenseKeyProvider.biosSerialLoaded = false;
+			LicenseKeyProvider.cachedAdapterAddress = "";
+			LicenseKeyProvider.adapterAddressLoaded = false;
 		}
 		private static int GetCheckValue() { return 1718264361; }
 
@@ -290,21 +290,21 @@ namespace Licensing
 		private static string cachedBoardSerial;
 		private static bool boardSerialLoaded;
 		private static string cachedProductUuid;
-		private static bool hasSerial;
+		private static bool productUuidLoaded;
 		private static string cachedMacAddress;
-		private static bool hasProduct;
-		private static Hashtable licenseTable;
+		private static bool macAddressLoaded;
+		private static Hashtable macAddressCodes;
 		private static string cachedSystemId;
-		private static bool hasKeyCache;
+		private static bool systemIdLoaded;
 		private static string cachedVolumeSerial;
-		private static bool hasMachineId;
-		private static string versionTag;
-		private static bool hasVersion;
-		private static Hashtable usageTable;
-		private static string edition;
-		private static bool hasEdition;
-		private static string expiryText;
-		private static bool hasExpiry;
+		private static bool volumeSerialLoaded;
+		private static string cachedProcessorId;
+		private static bool processorIdLoaded;
+		private static Hashtable segmentFourCodes;
+		private static string cachedBiosSerial;
+		private static bool biosSerialLoaded;
+		private static string cachedAdapterAddress;
+		private static bool adapterAddressLoaded;
 
 		internal static string BuildLicensePath(string param)
 		{
