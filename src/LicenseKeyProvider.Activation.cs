@@ -29,7 +29,7 @@ namespace Licensing
             return this.rngStateD = this.rngStateD ^ (this.rngStateD >> 19) ^ (t ^ (t >> 8));
         }
 
-        internal int NextRandomInt2()
+        internal int NextRandomNonNegativeInt()
         {
             uint t = this.rngStateA ^ (this.rngStateA << 11);
             this.rngStateA = this.rngStateB; this.rngStateB = this.rngStateC; this.rngStateC = this.rngStateD;
@@ -212,8 +212,8 @@ namespace Licensing
                         try
                         {
                             string a1 = a.Trim();
-                            LicenseCipher vjeV = new LicenseCipher(a1);
-                            response = vjeV.Activate2(request);
+                            ActivationClient client = new ActivationClient(a1);
+                            response = client.Activate(request);
                             if (response != null && response.Length > 0)
                             {
                                 addr = a1;
@@ -233,8 +233,8 @@ namespace Licensing
                 }
                 else
                 {
-                    LicenseCipher vjeV = new LicenseCipher(licVerifyData.MessageText);
-                    response = vjeV.Activate2(request);
+                    ActivationClient client = new ActivationClient(licVerifyData.MessageText);
+                    response = client.Activate(request);
                 }
                 // Status 1 in the first byte is checked before decryption and means the key was
                 // rejected. Every other failure is reported as a network failure.
@@ -303,16 +303,16 @@ namespace Licensing
                         int serialKeyType = BitConverter.ToInt32(data_part, 25);
                         int renewInterval = BitConverter.ToInt32(data_part, 29);
 
-                        if (HeartbeatChecker2.current != null)
-                            HeartbeatChecker2.current.StopTimer();
+                        if (RenewalChecker.current != null)
+                            RenewalChecker.current.StopTimer();
 
                         // Replaces any running renewal checker, stopping its timer first so that
                         // only one renewal timer runs at a time.
-                        HeartbeatChecker2.current = new HeartbeatChecker2(uniqueClientCode, (byte[])hostCode, serialKeyId, serialKeyType,
+                        RenewalChecker.current = new RenewalChecker(uniqueClientCode, (byte[])hostCode, serialKeyId, serialKeyType,
                             addr, renewInterval, silentLicVerifyData);
                         // The server gives the renewal interval in seconds. For example, 300 gives
                         // a first tick after 300000 ms and the same period after that.
-                        HeartbeatChecker2.current.timer = new Timer(new TimerCallback(HeartbeatChecker2.current.CheckHeartbeat), null, renewInterval * 1000, renewInterval * 1000);
+                        RenewalChecker.current.timer = new Timer(new TimerCallback(RenewalChecker.current.CheckHeartbeat), null, renewInterval * 1000, renewInterval * 1000);
                         return true;
                     }
                     else
@@ -515,7 +515,7 @@ namespace Licensing
                     // earlier source.
                     ReadLicenseFromRegistry(ref record, null, licenseCode);
                     ReadLicenseFromFiles(ref record, Type.GetTypeFromHandle(Resources.ResourceTokens.ResolveTypeHandle(33554599)), licenseCode);
-                    ReadLicenseFile2(ref record, null, licenseCode);
+                    ReadLicenseFromDataFolder(ref record, null, licenseCode);
 
                     // Cached values are taken from storage only on a normal load. A forced reload
                     // always rebuilds them from the hardware below.
@@ -961,12 +961,12 @@ namespace Licensing
         {
             // LastCode is read before CurrentCode here, the opposite of ReadUserLicense, so ties
             // keep the LastCode record.
-            ReadLicenseFile2(ref record, folder, LastCode);
+            ReadLicenseFromDataFolder(ref record, folder, LastCode);
             if (includeCurrent)
-                ReadLicenseFile2(ref record, folder, CurrentCode);
+                ReadLicenseFromDataFolder(ref record, folder, CurrentCode);
         }
 
-        internal static void ReadLicenseFile2(ref UsageRecord record, string folder, string fileName)
+        internal static void ReadLicenseFromDataFolder(ref UsageRecord record, string folder, string fileName)
         {
             try
             {

@@ -17,9 +17,9 @@ namespace Licensing
 {
 	internal partial class LicenseKeyProvider : LicenseProvider
 	{
-		internal class HeartbeatChecker2
+		internal class RenewalChecker
 		{
-			internal static HeartbeatChecker2 current;
+			internal static RenewalChecker current;
 			internal Timer timer;
 			private ulong licenseId;
 			private byte[] payload;
@@ -62,7 +62,7 @@ namespace Licensing
 					}
 				}
 			}
-			public HeartbeatChecker2(ulong id, byte[] data, Guid session, int interval, string url, int grace, LicenseSettings licenseSettings)
+			public RenewalChecker(ulong id, byte[] data, Guid session, int interval, string url, int grace, LicenseSettings licenseSettings)
 			{
 				licenseId = id;
 				payload = data;
@@ -103,8 +103,8 @@ namespace Licensing
 					Array.Copy(array, 0, array2, 9, 8);
 					Array.Copy(sessionId.ToByteArray(), 0, array2, 17, 16);
 					Array.Copy(payload, 0, array2, 33, payload.Length);
-					LicenseCipher je = new LicenseCipher(serverUrl);
-					byte[] array3 = je.Activate2(array2);
+					ActivationClient client = new ActivationClient(serverUrl);
+					byte[] array3 = client.Activate(array2);
 					if (array3 != null && array3.Length >= 8)
 					{
 						byte[] array4 = new byte[0];
@@ -165,8 +165,8 @@ namespace Licensing
 						Array.Copy(array, 0, array2, 9, 8);
 						Array.Copy(sessionId.ToByteArray(), 0, array2, 17, 16);
 						Array.Copy(payload, 0, array2, 33, payload.Length);
-						LicenseCipher je = new LicenseCipher(serverUrl);
-						byte[] array3 = je.Activate2(array2);
+						ActivationClient client = new ActivationClient(serverUrl);
+						byte[] array3 = client.Activate(array2);
 						if (array3 != null && array3.Length >= 8)
 						{
 							byte[] array4 = new byte[0];
@@ -214,7 +214,7 @@ namespace Licensing
 			private bool IsConnecting;
 			private static void HandleFailure(LicenseSettings feature)
 			{
-				HeartbeatChecker2.HandleLicenseFailure(feature);
+				RenewalChecker.HandleLicenseFailure(feature);
 			}
 
 			internal static void RefreshAll()
@@ -600,7 +600,7 @@ namespace Licensing
 									RetryCount = ParseInteger(array2[i * 2 + 1]);
 									break;
 								case 69:
-									LicenseKey2 = DecodeText(array2[i * 2 + 1]);
+									LicenseKey = DecodeText(array2[i * 2 + 1]);
 									flag = true;
 									break;
 								case 70:
@@ -700,16 +700,16 @@ namespace Licensing
 				return false;
 			}
 		}
-		internal class LicenseCipher
+		internal class ActivationClient
 		{
 			private object activationClient;
 
-			public LicenseCipher(string serviceUrl)
+			public ActivationClient(string serviceUrl)
 			{
 				activationClient = new ActivationSoapClient(serviceUrl);
 			}
 
-			public byte[] Activate2(byte[] request)
+			public byte[] Activate(byte[] request)
 			{
 				return ((ActivationSoapClient)activationClient).Activate(request);
 			}

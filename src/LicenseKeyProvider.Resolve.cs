@@ -86,7 +86,7 @@ namespace Licensing
 			bool noErrorControl, bool resetSessions, NetworkCredential credentials, bool secureChannel)
 		{
 			currentState = settings;
-			currentKey = settings.LicenseKey2 ?? "";
+			currentKey = settings.LicenseKey ?? "";
 			isEnabled = settings.AllowMultiLaunch;
 			activeIndex = settings.RetryCount;
 

@@ -23,7 +23,7 @@ namespace Licensing
 			internal int HeartbeatIntervalSeconds, MaxSessions, RetryCount;
 			internal string MessageText, AlternateMessage, ProductName, LicenseType, CustomerName, ServerHost;
 			internal string ServerPath, FallbackServerHost, ProxyAddress, ProxyUser, ProxyPassword, ContactEmail;
-			internal string SupportUrl, FailureMessage, WarningMessage, ProductCode, LicenseKey2, LicenseSignature;
+			internal string SupportUrl, FailureMessage, WarningMessage, ProductCode, LicenseKey, LicenseSignature;
 			internal DateTime ExpirationDate;
 
 			internal Dictionary<string, string> Entries = new Dictionary<string, string>();

@@ -127,7 +127,7 @@ public class ExpiryTests : IDisposable
 	public void EventsRaisedDuringAResolutionAreDeliveredAfterIt()
 	{
 		LicenseHost.DeferEvents = true;
-		LicenseKeyProvider.HeartbeatChecker2 renewal = new LicenseKeyProvider.HeartbeatChecker2(1, new byte[0], Guid.NewGuid(), -1, "http://127.0.0.1:1/", 0, new LicenseKeyProvider.LicenseSettings());
+		LicenseKeyProvider.RenewalChecker renewal = new LicenseKeyProvider.RenewalChecker(1, new byte[0], Guid.NewGuid(), -1, "http://127.0.0.1:1/", 0, new LicenseKeyProvider.LicenseSettings());
 		renewal.timer = new Timer(new TimerCallback(delegate { }));
 		renewal.CheckHeartbeat(null);
 		Assert.Null(renewal.timer);

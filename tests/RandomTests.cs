@@ -32,7 +32,7 @@ public class RandomTests
 		for (int i = 0; i < 200; i++)
 		{
 			uint word = words.NextRandomUInt();
-			Assert.Equal((int)(word & int.MaxValue), ints2.NextRandomInt2());
+			Assert.Equal((int)(word & int.MaxValue), ints2.NextRandomNonNegativeInt());
 			Assert.Equal((word & int.MaxValue) / 2147483648.0, doubles.NextRandomDouble(), 12);
 			if ((word & int.MaxValue) != int.MaxValue)
 				Assert.Equal((int)(word & int.MaxValue), ints.NextRandomInt());

@@ -45,7 +45,7 @@ public class UsageRecordTests
 
 			LicenseKeyProvider.UsageRecord fromRegistry = null, fromFile = null;
 			LicenseKeyProvider.ReadLicenseFromRegistry(ref fromRegistry, null, name);
-			LicenseKeyProvider.ReadLicenseFile2(ref fromFile, null, name);
+			LicenseKeyProvider.ReadLicenseFromDataFolder(ref fromFile, null, name);
 			foreach (LicenseKeyProvider.UsageRecord read in new[] { fromRegistry, fromFile })
 			{
 				Assert.Equal(12, read.UsageDays);
@@ -62,7 +62,7 @@ public class UsageRecordTests
 			Assert.Equal(12, older.UsageDays);
 			LicenseKeyProvider.UsageRecord newer = new LicenseKeyProvider.UsageRecord();
 			newer.Timestamp = saved.Timestamp.AddDays(1);
-			LicenseKeyProvider.ReadLicenseFile2(ref newer, null, name);
+			LicenseKeyProvider.ReadLicenseFromDataFolder(ref newer, null, name);
 			Assert.Equal(0, newer.UsageDays);
 		}
 		finally
@@ -109,7 +109,7 @@ public class UsageRecordTests
 			LicenseKeyProvider.WriteFileBytes(DataFile(name), Encoding.Unicode.GetBytes(Convert.ToBase64String(new byte[32])));
 			LicenseKeyProvider.UsageRecord record = null;
 			LicenseKeyProvider.ReadLicenseFromRegistry(ref record, null, name);
-			LicenseKeyProvider.ReadLicenseFile2(ref record, null, name);
+			LicenseKeyProvider.ReadLicenseFromDataFolder(ref record, null, name);
 			Assert.Null(record);
 		}
 		finally
@@ -132,7 +132,7 @@ public class UsageRecordTests
 		Assert.NotNull(Convert.FromBase64String(record.SerialKey));
 		// The data file holds the same record.
 		LicenseKeyProvider.UsageRecord fromFile = null;
-		LicenseKeyProvider.ReadLicenseFile2(ref fromFile, null, code);
+		LicenseKeyProvider.ReadLicenseFromDataFolder(ref fromFile, null, code);
 		Assert.Equal(record.Timestamp, fromFile.Timestamp);
 	}
 }
