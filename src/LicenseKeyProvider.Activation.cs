@@ -175,26 +175,24 @@ namespace Licensing
                 RandomNumberGenerator rnd = RandomNumberGenerator.Create();
                 byte[] clientCode = new byte[8];
                 rnd.GetBytes(clientCode);
-                ulong uniqueClientCode = BitConverter.ToUInt64((byte[])clientCode, 0);
+                ulong uniqueClientCode = BitConverter.ToUInt64(clientCode, 0);
                 byte[] hostCode = Encoding.Unicode.GetBytes(GetMACAddress(true, true, true, true, true, true, true));
                 string serN = GetSerialNumber();
 
                 if (serN != null && serN.Length > 0 && serN != Utilities.StringTable.GetString(230))
                     hostCode = Encoding.Unicode.GetBytes(serN);
-                // Despite its name, this holds the serial key length, which goes into bytes
-                // 10..13.
-                byte[] hostCodeSize = BitConverter.GetBytes(serialKey.Length);
+                byte[] serialKeySize = BitConverter.GetBytes(serialKey.Length);
                 // Request layout: [0] = 0, [1..8] client code, [9] host code length, [10..13]
                 // serial key length as Int32, then the host code, then the serial key. For
                 // example, a 40-byte host code and a 100-byte serial key give 154 bytes.
                 byte[] request = new byte[14 + hostCode.Length + serialKey.Length];
                 request[0] = 0;
-                Array.Copy((byte[])clientCode, 0, (byte[])request, 1, 8);
+                Array.Copy(clientCode, 0, request, 1, 8);
                 // The host code length must fit in one byte. Above 255, Convert.ToByte throws, and
                 // the outer catch reports a network failure.
                 request[9] = Convert.ToByte(hostCode.Length);
-                Array.Copy(hostCodeSize, 0, request, 10, 4);
-                Array.Copy(hostCode, 0, (byte[])request, 14, hostCode.Length);
+                Array.Copy(serialKeySize, 0, request, 10, 4);
+                Array.Copy(hostCode, 0, request, 14, hostCode.Length);
                 Array.Copy(serialKey, 0, request, 14 + hostCode.Length, serialKey.Length);
 
                 byte[] response = null;
@@ -284,7 +282,7 @@ namespace Licensing
                 // The decrypted payload starts with an Int32 length prefix and a header of that
                 // length. Everything after those 4 + length bytes is the data part.
                 byte[] file_header = br.ReadBytes(br.ReadInt32());
-                byte[] data_part = br.ReadBytes((int)(ms.Length - (long)4 - (long)file_header.Length));
+                byte[] data_part = br.ReadBytes((int)(ms.Length - 4 - file_header.Length));
                 br.Close();
 
                 // Data part layout: [0] status (0 = granted), [1..8] echo of the client code,
@@ -308,7 +306,7 @@ namespace Licensing
 
                         // Replaces any running renewal checker, stopping its timer first so that
                         // only one renewal timer runs at a time.
-                        RenewalChecker.current = new RenewalChecker(uniqueClientCode, (byte[])hostCode, serialKeyId, serialKeyType,
+                        RenewalChecker.current = new RenewalChecker(uniqueClientCode, hostCode, serialKeyId, serialKeyType,
                             addr, renewInterval, silentLicVerifyData);
                         // The server gives the renewal interval in seconds. For example, 300 gives
                         // a first tick after 300000 ms and the same period after that.
@@ -367,7 +365,7 @@ namespace Licensing
                 RandomNumberGenerator rnd = RandomNumberGenerator.Create();
                 byte[] clientCode = new byte[8];
                 rnd.GetBytes(clientCode);
-                ulong uniqueClientCode = BitConverter.ToUInt64((byte[])clientCode, 0);
+                ulong uniqueClientCode = BitConverter.ToUInt64(clientCode, 0);
                 byte[] hostCode = Encoding.Unicode.GetBytes(GetMACAddress(true, true, true, true, true, true, true));
                 string serN = GetSerialNumber();
 
@@ -379,13 +377,13 @@ namespace Licensing
                 // 34-byte host code and "PC01" (8 bytes in UTF-16) give 53 bytes.
                 byte[] request = new byte[11 + hostCode.Length + hostName.Length];
                 request[0] = 0;
-                Array.Copy((byte[])clientCode, 0, (byte[])request, 1, 8);
+                Array.Copy(clientCode, 0, request, 1, 8);
                 request[9] = Convert.ToByte(hostCode.Length);
-                Array.Copy(hostCode, 0, (byte[])request, 10, hostCode.Length);
+                Array.Copy(hostCode, 0, request, 10, hostCode.Length);
                 // Both length bytes are limited to 255, so the UTF-16 machine name can be at most
                 // 127 characters before Convert.ToByte throws.
                 request[10 + hostCode.Length] = Convert.ToByte(hostName.Length);
-                Array.Copy(hostName, 0, (byte[])request, 11 + hostCode.Length, hostName.Length);
+                Array.Copy(hostName, 0, request, 11 + hostCode.Length, hostName.Length);
 
                 EndpointAddress endpointAddress = new EndpointAddress(new Uri(licVerifyData.AlternateMessage), new AddressHeader[0]);
                 NetTcpBinding tcpBinding = new NetTcpBinding(security_mode);
@@ -536,7 +534,7 @@ namespace Licensing
                 {
                 }
                 // This specific check value forces a rebuild even when a stored record loaded.
-                if (GetCheckValue() == 1718264361)
+                if (GetCheckValue() == ExpectedCheckValue)
                     keyLoaded = false;
                 if (keyLoaded == false)
                 {

@@ -329,10 +329,9 @@ namespace Licensing
             byte[] buffer3 = Channel.RequestSerialKey(buffer);
             if ((buffer3 != null) && (buffer3.Length >= 8))
             {
-              byte[] inArray = buffer3;
-              if (LicenseSettings.VerifyResponse(inArray))
+              if (LicenseSettings.VerifyResponse(buffer3))
               {
-                MemoryStream stream = new MemoryStream(inArray);
+                MemoryStream stream = new MemoryStream(buffer3);
                 BinaryReader reader = new BinaryReader(stream);
                 stream.Position = 0L;
                 // The reply starts with an Int32 length, then that many bytes; the remainder must

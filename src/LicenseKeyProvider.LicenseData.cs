@@ -130,7 +130,7 @@ namespace Licensing
 			}
 			internal void CheckHeartbeat(object state)
 			{
-				if ((DateTime.Now - lastHeartbeat).TotalSeconds > (double)intervalSeconds)
+				if ((DateTime.Now - lastHeartbeat).TotalSeconds > intervalSeconds)
 				{
 					if (Tracking.LicenseHost.GetInstance().IsDeferred)
 					{
@@ -246,12 +246,11 @@ namespace Licensing
 					string @string = Encoding.Unicode.GetString(array, 0, array.Length);
 					Entries.Clear();
 					Attributes.Clear();
-					string bes = @string;
 					char[] separator = new char[1]
 					{
 						'|'
 					};
-					string[] array2 = bes.Split(separator);
+					string[] array2 = @string.Split(separator);
 					bool flag = false;
 					for (int i = 0; i < array2.Length / 2; i++)
 					{
@@ -611,12 +610,11 @@ namespace Licensing
 								{
 									flag = true;
 									string id = DecodeText(array2[i * 2 + 1]);
-									string bev = id;
 									char[] separator2 = new char[1]
 									{
 										'|'
 									};
-									string[] array3 = bev.Split(separator2);
+									string[] array3 = id.Split(separator2);
 									for (int j = 0; j < array3.Length / 2; j++)
 									{
 										Attributes.Add(array3[j * 2].Replace(Utilities.StringTable.GetString(9052), Utilities.StringTable.GetString(4064)), array3[j * 2 + 1].Replace(Utilities.StringTable.GetString(9052), Utilities.StringTable.GetString(4064)));
@@ -682,8 +680,7 @@ namespace Licensing
 					text = me.Substring(8, 2);
 					text2 = me.Substring(10, 2);
 				}
-				bool flag = me.EndsWith(Utilities.StringTable.GetString(4054));
-				if (flag)
+				if (me.EndsWith(Utilities.StringTable.GetString(4054)))
 				{
 					return new DateTime(Convert.ToInt32(str), Convert.ToInt32(str2), Convert.ToInt32(str3), Convert.ToInt32(text), Convert.ToInt32(text2), 0, DateTimeKind.Utc).ToLocalTime();
 				}

@@ -141,8 +141,7 @@ namespace Licensing
 			uint result;
 			try
 			{
-				uint written = LicenseKeyProvider.WriteFileText(content, directory, fileName);
-				result = written;
+				result = LicenseKeyProvider.WriteFileText(content, directory, fileName);
 			}
 			catch
 			{
@@ -157,8 +156,7 @@ namespace Licensing
 			string result;
 			try
 			{
-				string text = LicenseKeyProvider.ReadFileText(directory, fileName);
-				result = text;
+				result = LicenseKeyProvider.ReadFileText(directory, fileName);
 			}
 			catch
 			{
