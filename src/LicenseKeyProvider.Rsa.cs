@@ -123,11 +123,11 @@ namespace Licensing
 
 		internal class LicenseInstance : License
 		{
-			public LicenseInstance(object c, string e)
+			public LicenseInstance(object instance, string key)
 			{
 				Internal.Monitor2.Initialize();
-				this.licensedObject = c;
-				this.licenseKeyValue = e;
+				this.licensedObject = instance;
+				this.licenseKeyValue = key;
 			}
 
 			public override string LicenseKey
@@ -157,15 +157,15 @@ namespace Licensing
 				this.KeySizeBytes = 256;
 			}
 
-			public RsaVerifier(int c)
+			public RsaVerifier(int keySize)
 			{
 				Internal.Monitor2.Initialize();
-				this.KeySizeBytes = c / 8;
+				this.KeySizeBytes = keySize / 8;
 			}
 
-			public override void FromXmlString(string c)
+			public override void FromXmlString(string xmlString)
 			{
-				StringReader input = new StringReader(c);
+				StringReader input = new StringReader(xmlString);
 				XmlTextReader reader = new XmlTextReader(input);
 				reader.XmlResolver = null;
 				this.Modulus = (this.Exponent = (this.P = (this.Q = (this.DP = (this.DQ = (this.InverseQ = (this.D = null)))))));
@@ -216,24 +216,24 @@ namespace Licensing
 				}
 			}
 
-			public override void ImportParameters(RSAParameters c)
+			public override void ImportParameters(RSAParameters parameters)
 			{
-				this.Modulus = new LicenseKeyProvider.BigNumber(c.Modulus);
-				this.Exponent = new LicenseKeyProvider.BigNumber(c.Exponent);
-				this.P = ((!object.ReferenceEquals(c.P, null)) ? new LicenseKeyProvider.BigNumber(c.P) : null);
-				this.Q = ((!object.ReferenceEquals(c.Q, null)) ? new LicenseKeyProvider.BigNumber(c.Q) : null);
-				this.DP = ((!object.ReferenceEquals(c.DP, null)) ? new LicenseKeyProvider.BigNumber(c.DP) : null);
-				this.DQ = ((!object.ReferenceEquals(c.DQ, null)) ? new LicenseKeyProvider.BigNumber(c.DQ) : null);
-				this.InverseQ = ((!object.ReferenceEquals(c.InverseQ, null)) ? new LicenseKeyProvider.BigNumber(c.InverseQ) : null);
-				this.D = ((!object.ReferenceEquals(c.D, null)) ? new LicenseKeyProvider.BigNumber(c.D) : null);
+				this.Modulus = new LicenseKeyProvider.BigNumber(parameters.Modulus);
+				this.Exponent = new LicenseKeyProvider.BigNumber(parameters.Exponent);
+				this.P = ((!object.ReferenceEquals(parameters.P, null)) ? new LicenseKeyProvider.BigNumber(parameters.P) : null);
+				this.Q = ((!object.ReferenceEquals(parameters.Q, null)) ? new LicenseKeyProvider.BigNumber(parameters.Q) : null);
+				this.DP = ((!object.ReferenceEquals(parameters.DP, null)) ? new LicenseKeyProvider.BigNumber(parameters.DP) : null);
+				this.DQ = ((!object.ReferenceEquals(parameters.DQ, null)) ? new LicenseKeyProvider.BigNumber(parameters.DQ) : null);
+				this.InverseQ = ((!object.ReferenceEquals(parameters.InverseQ, null)) ? new LicenseKeyProvider.BigNumber(parameters.InverseQ) : null);
+				this.D = ((!object.ReferenceEquals(parameters.D, null)) ? new LicenseKeyProvider.BigNumber(parameters.D) : null);
 			}
 
-			public override RSAParameters ExportParameters(bool c)
+			public override RSAParameters ExportParameters(bool includePrivateParameters)
 			{
 				RSAParameters result = default(RSAParameters);
 				result.Modulus = this.Modulus.ToByteArray();
 				result.Exponent = this.Exponent.ToByteArray();
-				if (c)
+				if (includePrivateParameters)
 				{
 					result.P = this.P.ToByteArray();
 					result.Q = this.Q.ToByteArray();
@@ -245,9 +245,9 @@ namespace Licensing
 				return result;
 			}
 
-			public byte[] RawPublicEncrypt(byte[] c)
+			public byte[] RawPublicEncrypt(byte[] data)
 			{
-				if (c.Length != this.KeySizeBytes)
+				if (data.Length != this.KeySizeBytes)
 				{
 					throw new ArgumentException(Utilities.StringTable.GetString(9174));
 				}
@@ -255,7 +255,7 @@ namespace Licensing
 				{
 					throw new ArgumentException(Utilities.StringTable.GetString(9246));
 				}
-				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(c);
+				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(data);
 				if (value >= this.Modulus)
 				{
 					throw new ArgumentException(Utilities.StringTable.GetString(9272));
@@ -264,9 +264,9 @@ namespace Licensing
 				return this.PadToLength(value.ToByteArray(), this.KeySizeBytes);
 			}
 
-			public byte[] RawPrivateDecrypt(byte[] c)
+			public byte[] RawPrivateDecrypt(byte[] data)
 			{
-				if (c.Length != this.KeySizeBytes)
+				if (data.Length != this.KeySizeBytes)
 				{
 					throw new ArgumentException(Utilities.StringTable.GetString(9174));
 				}
@@ -274,7 +274,7 @@ namespace Licensing
 				{
 					throw new ArgumentException(Utilities.StringTable.GetString(9318));
 				}
-				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(c);
+				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(data);
 				if (value >= this.Modulus)
 				{
 					throw new ArgumentException(Utilities.StringTable.GetString(9272));
@@ -283,14 +283,14 @@ namespace Licensing
 				return this.PadToLength(value.ToByteArray(), this.KeySizeBytes);
 			}
 
-			public bool VerifySignatureBlock(byte[] c, byte[] e)
+			public bool VerifySignatureBlock(byte[] hash, byte[] signature)
 			{
-				int num = e.Length;
+				int num = signature.Length;
 				if (num != this.KeySizeBytes)
 				{
 					return false;
 				}
-				byte[] array = this.RawPublicEncrypt(e);
+				byte[] array = this.RawPublicEncrypt(signature);
 				if (array[0] != 0 || array[1] != 1)
 				{
 					return false;
@@ -319,26 +319,25 @@ namespace Licensing
 							return false;
 						}
 						array[i + 13] = 0;
-						return this.MatchesAt(array, i, LicenseKeyProvider.RsaVerifier.Md5DigestInfo, 0, 18) && this.MatchesAt(array, i + 18, c, 0, 16);
+						return this.MatchesAt(array, i, LicenseKeyProvider.RsaVerifier.Md5DigestInfo, 0, 18) && this.MatchesAt(array, i + 18, hash, 0, 16);
 					}
 				}
 				return false;
 			}
 
-			public bool VerifyData(byte[] c, byte[] e)
+			public bool VerifyData(byte[] data, byte[] signature)
 			{
-				byte[] c2 = Utilities.StringTable.ComputeMD5(c);
-				return this.VerifySignatureBlock(c2, e);
+				return this.VerifySignatureBlock(Utilities.StringTable.ComputeMD5(data), signature);
 			}
 
-			public override byte[] EncryptValue(byte[] c)
+			public override byte[] EncryptValue(byte[] rgb)
 			{
-				return this.RawPublicEncrypt(c);
+				return this.RawPublicEncrypt(rgb);
 			}
 
-			public override byte[] DecryptValue(byte[] c)
+			public override byte[] DecryptValue(byte[] rgb)
 			{
-				return this.RawPrivateDecrypt(c);
+				return this.RawPrivateDecrypt(rgb);
 			}
 
 			public override string KeyExchangeAlgorithm
@@ -369,16 +368,16 @@ namespace Licensing
 				}
 			}
 
-			protected override void Dispose(bool c)
+			protected override void Dispose(bool disposing)
 			{
 				this.Modulus = (this.Exponent = (this.P = (this.Q = (this.DP = (this.DQ = (this.InverseQ = (this.D = null)))))));
 			}
 
-			private bool MatchesAt(byte[] c, int e, byte[] f, int l, int o)
+			private bool MatchesAt(byte[] left, int leftOffset, byte[] right, int rightOffset, int count)
 			{
-				for (int i = 0; i < o; i++)
+				for (int i = 0; i < count; i++)
 				{
-					if (c[i + e] != f[i + l])
+					if (left[i + leftOffset] != right[i + rightOffset])
 					{
 						return false;
 					}
@@ -386,33 +385,30 @@ namespace Licensing
 				return true;
 			}
 
-			internal byte[] PadToLength(byte[] c, int e)
+			internal byte[] PadToLength(byte[] data, int length)
 			{
-				int num = c.Length;
-				if (num >= e)
+				int num = data.Length;
+				if (num >= length)
 				{
-					return c;
+					return data;
 				}
-				byte[] array = new byte[e];
-				int num2 = e - num;
+				byte[] array = new byte[length];
+				int num2 = length - num;
 				for (int i = 0; i < num2; i++)
 				{
 					array[i] = 0;
 				}
-				Array.Copy(c, 0, array, num2, num);
+				Array.Copy(data, 0, array, num2, num);
 				return array;
 			}
 
-			private bool ReadBigNumberElement(XmlReader c, string e, string f, ref LicenseKeyProvider.BigNumber l)
+			private bool ReadBigNumberElement(XmlReader reader, string name, string elementName, ref LicenseKeyProvider.BigNumber target)
 			{
-				if (string.Compare(e, f, true) != 0)
+				if (string.Compare(name, elementName, true) != 0)
 				{
 					return false;
 				}
-				string s = c.ReadString();
-				byte[] rgb = Convert.FromBase64String(s);
-				LicenseKeyProvider.BigNumber value = new LicenseKeyProvider.BigNumber(rgb);
-				l = value;
+				target = new LicenseKeyProvider.BigNumber(Convert.FromBase64String(reader.ReadString()));
 				return true;
 			}
 
@@ -449,106 +445,106 @@ namespace Licensing
 
 		internal partial class BigNumber
 		{
-			public BigNumber(LicenseKeyProvider.BigNumber.CompareResult c, uint e)
+			public BigNumber(LicenseKeyProvider.BigNumber.CompareResult sign, uint length)
 			{
 				Internal.Monitor2.Initialize();
 				this.wordCount = 1u;
-				this.words = new uint[e];
-				this.wordCount = e;
+				this.words = new uint[length];
+				this.wordCount = length;
 			}
 
-			public BigNumber(LicenseKeyProvider.BigNumber c)
+			public BigNumber(LicenseKeyProvider.BigNumber other)
 			{
 				Internal.Monitor2.Initialize();
 				this.wordCount = 1u;
-				this.words = (uint[])c.words.Clone();
-				this.wordCount = c.wordCount;
+				this.words = (uint[])other.words.Clone();
+				this.wordCount = other.wordCount;
 			}
 
-			public BigNumber(LicenseKeyProvider.BigNumber c, uint e)
+			public BigNumber(LicenseKeyProvider.BigNumber other, uint length)
 			{
 				Internal.Monitor2.Initialize();
 				this.wordCount = 1u;
-				this.words = new uint[e];
-				for (uint num = 0u; num < c.wordCount; num += 1u)
+				this.words = new uint[length];
+				for (uint num = 0u; num < other.wordCount; num += 1u)
 				{
-					this.words[num] = c.words[num];
+					this.words[num] = other.words[num];
 				}
-				this.wordCount = c.wordCount;
+				this.wordCount = other.wordCount;
 			}
 
-			public BigNumber(byte[] c)
+			public BigNumber(byte[] bytes)
 			{
 				Internal.Monitor2.Initialize();
 				this.wordCount = 1u;
-				this.wordCount = (uint)(c.Length >> 2);
-				int num = c.Length & 3;
+				this.wordCount = (uint)(bytes.Length >> 2);
+				int num = bytes.Length & 3;
 				if (num != 0)
 				{
 					this.wordCount += 1u;
 				}
 				this.words = new uint[this.wordCount];
-				int num2 = c.Length - 1;
+				int num2 = bytes.Length - 1;
 				int num3 = 0;
 				while (num2 >= 3)
 				{
-					this.words[num3] = ((uint)c[num2 - 3] << 24 | (uint)c[num2 - 2] << 16 | (uint)c[num2 - 1] << 8 | (uint)c[num2]);
+					this.words[num3] = ((uint)bytes[num2 - 3] << 24 | (uint)bytes[num2 - 2] << 16 | (uint)bytes[num2 - 1] << 8 | (uint)bytes[num2]);
 					num2 -= 4;
 					num3++;
 				}
 				switch (num)
 				{
 				case 1:
-					this.words[this.wordCount - 1u] = (uint)c[0];
+					this.words[this.wordCount - 1u] = (uint)bytes[0];
 					break;
 				case 2:
-					this.words[this.wordCount - 1u] = ((uint)c[0] << 8 | (uint)c[1]);
+					this.words[this.wordCount - 1u] = ((uint)bytes[0] << 8 | (uint)bytes[1]);
 					break;
 				case 3:
-					this.words[this.wordCount - 1u] = ((uint)c[0] << 16 | (uint)c[1] << 8 | (uint)c[2]);
+					this.words[this.wordCount - 1u] = ((uint)bytes[0] << 16 | (uint)bytes[1] << 8 | (uint)bytes[2]);
 					break;
 				}
 				this.Normalize();
 			}
 
-			public BigNumber(uint c)
+			public BigNumber(uint value)
 			{
 				Internal.Monitor2.Initialize();
 				this.wordCount = 1u;
 				uint[] array = new uint[1];
-				array[0] = c;
+				array[0] = value;
 				this.words = array;
 			}
 
-			public BigNumber(ulong c)
+			public BigNumber(ulong value)
 			{
 				Internal.Monitor2.Initialize();
 				this.wordCount = 1u;
 				uint[] array = new uint[2];
-				array[0] = (uint)c;
-				array[1] = (uint)(c >> 32);
+				array[0] = (uint)value;
+				array[1] = (uint)(value >> 32);
 				this.words = array;
 				this.wordCount = 2u;
 				this.Normalize();
 			}
 
-			public static implicit operator LicenseKeyProvider.BigNumber(uint c)
+			public static implicit operator LicenseKeyProvider.BigNumber(uint value)
 			{
-				return new LicenseKeyProvider.BigNumber(c);
+				return new LicenseKeyProvider.BigNumber(value);
 			}
 
-			public static implicit operator LicenseKeyProvider.BigNumber(int c)
+			public static implicit operator LicenseKeyProvider.BigNumber(int value)
 			{
-				if (c < 0)
+				if (value < 0)
 				{
 					throw new ArgumentOutOfRangeException(Utilities.StringTable.GetString(9482));
 				}
-				return new LicenseKeyProvider.BigNumber((uint)c);
+				return new LicenseKeyProvider.BigNumber((uint)value);
 			}
 
-			public static implicit operator LicenseKeyProvider.BigNumber(ulong c)
+			public static implicit operator LicenseKeyProvider.BigNumber(ulong value)
 			{
-				return new LicenseKeyProvider.BigNumber(c);
+				return new LicenseKeyProvider.BigNumber(value);
 			}
 
 			public static LicenseKeyProvider.BigNumber operator +(LicenseKeyProvider.BigNumber c, LicenseKeyProvider.BigNumber e)
@@ -682,14 +678,14 @@ namespace Licensing
 				return (int)num3;
 			}
 
-			public bool TestBit(int c)
+			public bool TestBit(int bitIndex)
 			{
-				if (c < 0)
+				if (bitIndex < 0)
 				{
 					throw new IndexOutOfRangeException(Utilities.StringTable.GetString(9568));
 				}
-				uint num = (uint)(c >> 5);
-				byte b = (byte)(c & 31);
+				uint num = (uint)(bitIndex >> 5);
+				byte b = (byte)(bitIndex & 31);
 				uint num2 = 1u << (int)b;
 				return (this.words[num] | num2) == this.words[num];
 			}
@@ -782,9 +778,9 @@ namespace Licensing
 				return (int)LicenseKeyProvider.BigNumber.BigNumberMath.Compare(c, e) <= 0;
 			}
 
-			public LicenseKeyProvider.BigNumber.CompareResult CompareTo(LicenseKeyProvider.BigNumber c)
+			public LicenseKeyProvider.BigNumber.CompareResult CompareTo(LicenseKeyProvider.BigNumber other)
 			{
-				return LicenseKeyProvider.BigNumber.BigNumberMath.Compare(this, c);
+				return LicenseKeyProvider.BigNumber.BigNumberMath.Compare(this, other);
 			}
 
 			private void Normalize()
