@@ -499,9 +499,9 @@ namespace Licensing
         {
             // Runs once per process unless forceReload is set. The flag is set before loading, so
             // a failed load is not retried without forceReload.
-            if (isCachedFlagA == false || forceReload)
+            if (isStateLoaded == false || forceReload)
             {
-                isCachedFlagA = true;
+                isStateLoaded = true;
                 string licenseCode = "";
                 bool keyLoaded = false;
                 UsageRecord record = null;
@@ -564,9 +564,9 @@ namespace Licensing
                     // after a normal load that found a stored record.
                     if (!forceReload)
                     {
-                        if (keyLoaded == true && isCachedFlagB == false)
+                        if (keyLoaded == true && isRefreshTimerStarted == false)
                         {
-                            isCachedFlagB = true;
+                            isRefreshTimerStarted = true;
                             LicenseTimerGuard.refreshTimer = new Timer(new TimerCallback(LicenseTimerGuard.OnTimerTick), null, 500, 500);
                             Tracking.LicenseHost.SystemShutdown += new Tracking.LicenseHost.OnSystemShutdownEventHandler(DetachPeriodicCheck);
                         }

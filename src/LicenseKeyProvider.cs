@@ -186,7 +186,7 @@ namespace Licensing
 		}
 		#endregion
 
-		#region public stuff
+		#region shared state and paths
 		/// <summary>
 		/// Every shared field gets its value here. SyncRoot must exist before any worker or
 		/// EnsureInitialized call locks on it.
@@ -210,8 +210,8 @@ namespace Licensing
 			LicenseKeyProvider.cachedName = string.Empty;
 			LicenseKeyProvider.cachedTag = string.Empty;
 			LicenseKeyProvider.cachedOwner = string.Empty;
-			LicenseKeyProvider.isCachedFlagA = false;
-			LicenseKeyProvider.isCachedFlagB = false;
+			LicenseKeyProvider.isStateLoaded = false;
+			LicenseKeyProvider.isRefreshTimerStarted = false;
 			LicenseKeyProvider.gate = new object();
 			LicenseKeyProvider.isLoaded = false;
 			LicenseKeyProvider.isDetected = false;
@@ -273,8 +273,8 @@ namespace Licensing
 		private static string cachedName;
 		private static string cachedTag;
 		private static string cachedOwner;
-		private static bool isCachedFlagA;
-		private static bool isCachedFlagB;
+		private static bool isStateLoaded;
+		private static bool isRefreshTimerStarted;
 		private static object gate;
 		private static bool isLoaded;
 		private static bool isDetected;
